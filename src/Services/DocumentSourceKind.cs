@@ -10,3 +10,13 @@ public enum DocumentSourceKind
     TimerFile,
     PowerPointFile
 }
+
+/// <summary>
+/// The document the current timer was loaded from or saved to: a .timer file or a deck that
+/// holds the timer.
+/// </summary>
+public sealed record DocumentSource(DocumentSourceKind Kind, string Path)
+{
+    public static DocumentSource TimerFile(string path) => new(DocumentSourceKind.TimerFile, path);
+    public static DocumentSource PowerPointFile(string path) => new(DocumentSourceKind.PowerPointFile, path);
+}

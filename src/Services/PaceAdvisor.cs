@@ -40,3 +40,29 @@ public sealed record PaceAnalysisInput(
     IReadOnlyDictionary<int, double>? SlideMinimumSeconds = null,
     IReadOnlyList<PaceSectionInfo>? Sections = null,
     TimeSpan BreakTimeRemaining = default);
+
+/// <summary>
+/// Content is the default; Build and Transition slides weigh less, Ignore slides not at all.
+/// </summary>
+public enum PaceSlideKind
+{
+    Content,
+    Build,
+    Transition,
+    Ignore
+}
+
+public enum PaceSectionKind
+{
+    Content,
+    Demo,
+    QA
+}
+
+public enum PaceRecommendation
+{
+    NotAvailable,
+    OnPace,
+    SpeedUp,
+    SlowDown
+}

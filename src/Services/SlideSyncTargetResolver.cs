@@ -7,6 +7,13 @@ using System.IO;
 
 namespace Timerinator.Services;
 
+internal enum SlideSyncTargetKind
+{
+    None,
+    SlideId,
+    SlideIndex
+}
+
 internal readonly record struct SlideSyncTarget(SlideSyncTargetKind Kind, int Value)
 {
     public static SlideSyncTarget None { get; } = new(SlideSyncTargetKind.None, 0);

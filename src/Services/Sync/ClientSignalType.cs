@@ -9,5 +9,6 @@ public enum ClientSignalType
     RequestPause,
     RequestSpeedUp,
     RequestSlowDown,
-    RequestBreak
+    RequestBreak,
+    StageHook
 }
