@@ -3058,7 +3058,7 @@ namespace Timerinator.ViewModels
                     PaceBudgetDuration,
                     CurrentSlideElapsed,
                     Sections: BuildPaceSections(),
-                    RemainingBreaks: RemainingBreakTimeForPace));
+                    BreakTimeRemaining: RemainingBreakTimeForPace));
                 _cachedPaceAnalysisVersion = _paceAnalysisVersion;
                 return _cachedPaceAnalysis;
             }
