@@ -372,7 +372,7 @@ public partial class App : Application
             var activation = new ActivationService();
             service = new SharingService();
             service.PresentationState.PresentationJson = "{\"Title\":\"Roundtrip test\",\"Speakers\":[]}";
-            await service.StartAsync(activation.GetActivationRequest(), preferredPort: 5173).ConfigureAwait(false);
+            await service.StartAsync(activation.GetActivationRequest(), port: 5173).ConfigureAwait(false);
             var participantTarget = service.ParticipantWebUrl ?? service.ParticipantCode ?? "";
             Sync.ShareDiagnostics.Write($"Share roundtrip test session created. HostCode={service.ShareCode}; ParticipantCode={service.ParticipantCode}; LinkOrCode={participantTarget}");
             var access = await Sync.ConnectClientService.GetSessionAccessAsync(participantTarget).ConfigureAwait(false);
@@ -412,7 +412,7 @@ public partial class App : Application
             var activation = new ActivationService();
             service = new SharingService();
             service.PresentationState.PresentationJson = "{\"Title\":\"Host test\",\"Speakers\":[]}";
-            await service.StartAsync(activation.GetActivationRequest(), preferredPort: 5173).ConfigureAwait(false);
+            await service.StartAsync(activation.GetActivationRequest(), port: 5173).ConfigureAwait(false);
             Sync.ShareDiagnostics.Write($"Share host test ready. HostCode={service.ShareCode}; ParticipantCode={service.ParticipantCode}; ParticipantWebUrl={service.ParticipantWebUrl}");
             await Task.Delay(TimeSpan.FromSeconds(seconds)).ConfigureAwait(false);
             Sync.ShareDiagnostics.Write("Share host test hold completed.");
@@ -471,7 +471,7 @@ public partial class App : Application
             var path = Path.GetFullPath(target);
             Sync.ShareDiagnostics.Write($"PPT slide max trace starting. Path={path}");
             using var service = new PowerPointService();
-            var sections = service.TryLoadSectionsByPath(path, null, createIfMissing: false);
+            var sections = service.TryLoadSectionsByPath(path, null);
             var notes = service.TryExtractNotesData(path);
             Sync.ShareDiagnostics.Write($"PPT slide max trace extraction. Sections={sections.Count}; SlideMaximums={FormatDoubleMap(notes.SlideMaximumSecondsMap)}; SlideMaximumsById={FormatDoubleMap(notes.SlideMaximumSecondsBySlideId)}");
 

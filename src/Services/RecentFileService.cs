@@ -21,7 +21,10 @@ public static class RecentFileService
     private const int MaxRecentFiles = 5;
     private static string? _settingsDirectoryOverride;
 
-    private static string SettingsDirectory => _settingsDirectoryOverride ?? _settingsDirectory;
+    /// <summary>
+    /// AppPreferenceService keeps preferences.json here too, so the test override covers both.
+    /// </summary>
+    internal static string SettingsDirectory => _settingsDirectoryOverride ?? _settingsDirectory;
     private static string RecentFilePath => Path.Combine(SettingsDirectory, "recent.txt");
 
     /// <summary>
