@@ -3,9 +3,7 @@
  * comes from the section's first slide and timing from its first visible slide, and failures yield
  * defaults instead of exceptions.
  */
-using Timerinator.Diagnostics;
 using Timerinator.Models;
-using PresentationEvent = Timerinator.Models.PresentationEvent;
 
 namespace Timerinator.Services.PowerPoint;
 
