@@ -110,11 +110,6 @@ namespace Timerinator
             _vm.RemoteStartParticipantCode = created.ParticipantCode;
             _vm.RemoteStartPresenterCode = created.MainPresenterCode;
 
-            await service.PrepareRemoteStartAsync(
-                GetCurrentPresentationJson(),
-                _activationService.GetActivationRequest(),
-                mainPresenterSpeakerId);
-
             RefreshSharedPresentationState();
             return created;
         }

@@ -172,7 +172,7 @@ public partial class MainWindow : Window
         stack.Children.Add(CreateDialogLabel("Start at"));
         var timeBox = new TextBox
         {
-            Text = defaultStartTime.ToString("h:mm tt", CultureInfo.CurrentCulture),
+            Text = defaultStartTime.ToString("h:mm tt", CultureInfo.InvariantCulture),
             Padding = new Thickness(8, 4, 8, 4),
             Background = ThemeBrush("Timerinator.ControlBrush"),
             Foreground = ThemeBrush("Timerinator.TextBrush"),
@@ -560,39 +560,66 @@ public partial class MainWindow : Window
             Owner = this
         };
         dlg.SetRemoteStartEnabled(_vm.AllowRemoteStart);
-        // Sharing starts hosting with the current list, then shows the participant code, the web
-        // link and the per-speaker links.
+        // Sharing first makes sure this computer is activated (the activation dialog asks for a
+        // code otherwise), then starts hosting with the current presentation and shows the
+        // participant code, the web link and the per-speaker links. A refusal is shown, not thrown.
         dlg.ShareRequested += async (_, _) =>
         {
-            await StartSharingAsync(_vm.MyList);
+            try
+            {
+                if (!await EnsureSharingActivatedAsync())
+                    return;
+                await StartSharingAsync();
+            }
+            catch (Exception ex)
+            {
+                ThemedConfirmationDialog.ShowMessage(dlg, "Share timer", "Sharing could not start.\n\n" + ex.Message, "OK");
+                return;
+            }
             var svc = _sharingService!;
             dlg.ShowShareResult(svc.ParticipantCode!, svc.ParticipantWebUrl!, svc.SpeakerLinks);
         };
-        // Turning remote start on or off saves the working file and republishes to connected
-        // clients. When not sharing, only the local setting changes.
-        dlg.RemoteStartEnableRequested += async (_, _) =>
+        // Turning remote start on or off creates or ends the remote-start session on the service
+        // (which republishes to connected clients) and saves the working file.
+        dlg.RemoteStartEnableRequested += async (_, mainPresenterSpeakerId) =>
         {
-            _vm.AllowRemoteStart = true;
-            PersistPresentationToWorkingFile();
-            await (_sharingService?.PublishPresentationAsync() ?? Task.CompletedTask);
+            try
+            {
+                await PrepareRemoteStartSessionAsync(mainPresenterSpeakerId);
+                PersistPresentationToWorkingFile();
+            }
+            catch (Exception ex)
+            {
+                dlg.SetRemoteStartEnabled(_vm.AllowRemoteStart);
+                ThemedConfirmationDialog.ShowMessage(dlg, "Remote start", ex.Message, "OK");
+            }
         };
         dlg.RemoteStartDisableRequested += async (_, _) =>
         {
-            _vm.AllowRemoteStart = false;
-            PersistPresentationToWorkingFile();
-            await (_sharingService?.PublishPresentationAsync() ?? Task.CompletedTask);
+            try
+            {
+                await DisableRemoteStartSessionAsync();
+                PersistPresentationToWorkingFile();
+            }
+            catch (Exception ex)
+            {
+                dlg.SetRemoteStartEnabled(_vm.AllowRemoteStart);
+                ThemedConfirmationDialog.ShowMessage(dlg, "Remote start", ex.Message, "OK");
+            }
         };
         dlg.StopSharingRequested += async (_, _) => await StopSharingAsync();
         // If sharing is already running, its result is shown at once. Speaker presence updates are
-        // handled only while the dialog is open and are removed after ShowDialog returns.
-        if (_sharingService != null)
+        // handled an extra time while the dialog is open, and only that extra subscription is
+        // removed after ShowDialog returns (sharing started inside the dialog keeps its own).
+        var sharingService = _sharingService;
+        if (sharingService != null)
         {
-            _sharingService.SpeakerPresenceChanged += OnSpeakerPresenceChanged;
-            dlg.ShowShareResult(_sharingService.ParticipantCode ?? "", _sharingService.ParticipantWebUrl ?? "", _sharingService.SpeakerLinks);
+            sharingService.SpeakerPresenceChanged += OnSpeakerPresenceChanged;
+            dlg.ShowShareResult(sharingService.ParticipantCode ?? "", sharingService.ParticipantWebUrl ?? "", sharingService.SpeakerLinks);
         }
         _ = dlg.ShowDialog();
-        if (_sharingService != null)
-            _sharingService.SpeakerPresenceChanged -= OnSpeakerPresenceChanged;
+        if (sharingService != null)
+            sharingService.SpeakerPresenceChanged -= OnSpeakerPresenceChanged;
     }
 
     private void ConnectToSession_Click(object sender, RoutedEventArgs e)
@@ -612,10 +639,10 @@ public partial class MainWindow : Window
         if (dlg.ShowDialog() != true)
             return;
 
-        // The speaker name is stored even when no address is returned; connecting happens only
-        // when the dialog gives an address.
-        _vm.MySpeakerName = dlg.SpeakerName;
+        // Connecting happens only when the dialog gives an address. The speaker name is stored
+        // even when no address is returned, after ConnectToHub has reset the client identity.
         if (dlg.RemoteAddress != null)
             ConnectToHub(dlg.RemoteAddress);
+        _vm.MySpeakerName = dlg.SpeakerName;
     }
 }

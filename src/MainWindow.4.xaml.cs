@@ -23,7 +23,6 @@ using Timerinator.Services.PowerPoint;
 using Timerinator.Services.Sync;
 using Timerinator.ViewModels;
 using Timerinator.Views;
-using MessageBox = Timerinator.Views.AppMessageBox;
 
 namespace Timerinator;
 
@@ -173,7 +172,7 @@ public partial class MainWindow
     // ------------------------------------------------------------------ //
     // Connect client
     // ------------------------------------------------------------------ //
-    private void ConnectToHub(string address)
+    private async void ConnectToHub(string address)
     {
         // Only one client connection at a time. The view model switches to client mode before the
         // connection attempt, and the handlers are attached before ConnectAsync so the first
@@ -186,18 +185,43 @@ public partial class MainWindow
         HidePowerPointChangeNotification();
         UpdatePowerPointSyncTimer();
         UpdateSyncBadge();
-        _connectClient = new ConnectClientService();
-        _connectClient.StatusReceived += OnRemoteStatusReceived;
-        _connectClient.PresentationReceived += OnRemotePresentationReceived;
-        _connectClient.Disconnected += OnRemoteDisconnected;
-        _connectClient.SignalDismissed += OnRemoteSignalDismissed;
-        _connectClient.ClientSignalReceived += OnRemoteClientSignalReceived;
-        // The connection runs on a thread-pool thread and the window does not wait for it; the
-        // handlers above bring results back to the UI thread.
-        Task.Run(async () =>
+        var client = new ConnectClientService();
+        _connectClient = client;
+        client.StatusReceived += OnRemoteStatusReceived;
+        client.PresentationReceived += OnRemotePresentationReceived;
+        client.Disconnected += OnRemoteDisconnected;
+        client.SignalDismissed += OnRemoteSignalDismissed;
+        client.ClientSignalReceived += OnRemoteClientSignalReceived;
+        // The connection runs on a thread-pool thread; the handlers above bring results back to
+        // the UI thread. Once joined, the trusted-speaker identity the session granted is copied
+        // into the view model; a failed join leaves client mode and says why.
+        try
         {
-            await _connectClient.ConnectAsync(address);
-        });
+            await Task.Run(() => client.ConnectAsync(address));
+        }
+        catch (Exception ex)
+        {
+            // A refused join has usually dropped the connection already, and OnRemoteDisconnected
+            // has then marked the session ended; either way client mode is left.
+            if (_connectClient == client)
+            {
+                DisconnectFromHub();
+            }
+            else if (_connectClient is null)
+            {
+                _vm.IsConnectedAsClient = false;
+                _vm.ClearSharedSessionEnded();
+                UpdateSyncBadge();
+            }
+            ThemedConfirmationDialog.ShowMessage(this, "Connect to session", ex.Message, "OK");
+            return;
+        }
+
+        if (_connectClient != client)
+            return;
+        _vm.IsTrustedSpeaker = client.IsTrustedSpeaker;
+        if (client.IsTrustedSpeaker && !string.IsNullOrWhiteSpace(client.TrustedSpeakerName))
+            _vm.MySpeakerName = client.TrustedSpeakerName;
     }
 
     private void DisconnectFromHub()
@@ -236,6 +260,9 @@ public partial class MainWindow
             var previousSlideIndex = _vm.CurrentSlideIndexInPresentation;
             var previousSlideId = _vm.CurrentSlideId;
             var previousStep = _vm.CurrentAnimationStep;
+            // ApplyRemoteStatus copies the host's slide-show flag, so the flag from before it tells
+            // whether the local show still has to be started.
+            var wasPptSlideShowActive = _vm.IsPptSlideShowActive;
             _vm.ApplyRemoteStatus(msg);
             LogRemoteStatus(msg, previousSlideIndex, previousSlideId, previousStep);
             TimerDisplay.InvalidateVisual();
@@ -246,7 +273,7 @@ public partial class MainWindow
             // started by file name if needed, and then navigated.
             if (msg.IsPptSlideShowActive && msg.CurrentSlideIndexInPresentation > 0 && !string.IsNullOrWhiteSpace(msg.PowerPointFileName))
             {
-                if (!_vm.IsPptSlideShowActive)
+                if (!wasPptSlideShowActive)
                     _pptService.TryStartSlideShowByFileName(msg.PowerPointFileName);
                 // && binds tighter than ||, so this reads (id > 0 and id changed) or (id is 0 and
                 // index changed). Example: id 0 with index 4 then 5 calls TryGoToSlide(5); id 257

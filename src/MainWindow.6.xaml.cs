@@ -14,7 +14,6 @@ using System.Windows.Input;
 using System.Media;
 using Timerinator.Controls;
 using Timerinator.Services;
-using Timerinator.Services.OtlSharing;
 using Timerinator.Services.PowerPoint;
 using Task = System.Threading.Tasks.Task;
 

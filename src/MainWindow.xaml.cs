@@ -18,18 +18,11 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Timerinator.Controls;
 using Timerinator.Services;
-using Timerinator.Services.CurrentSpeaker;
-using Timerinator.Services.ExternalSignals;
-using Timerinator.Services.Importers;
-using Timerinator.Services.PersonalComms;
 using Timerinator.Services.PowerPoint;
-using Timerinator.Services.Session;
 using Timerinator.Services.Sync;
-using Timerinator.Services.Updates;
 using Timerinator.Models;
 using Timerinator.ViewModels;
 using Timerinator.Views;
-using Timerinator.Serialization;
 
 namespace Timerinator;
 
@@ -104,7 +97,7 @@ public partial class MainWindow : Window
     private bool _pptTracking;
     private bool _powerPointSyncInProgress;
     private int _powerPointAssociationVersion;
-    private DocumentSource _currentDocumentSource;
+    private DocumentSource? _currentDocumentSource;
     private bool _showSpeakerOverlay;
     private bool _showTimerOverlay;
     private SessionTimelineLayoutMode _sessionTimelineLayout;
@@ -115,7 +108,7 @@ public partial class MainWindow : Window
     private bool _hidePersonalMessagingAppsOnTimerStart;
     private string _selectedOverlayScreenDeviceName = "";
     private string _overlaySize = OverlaySizeSmall;
-    private PresentationOverlayWindow _presentationOverlayWindow;
+    private PresentationOverlayWindow? _presentationOverlayWindow;
     private DateTime _suppressSharedStatusUntil = DateTime.MinValue;
     private DateTime _pendingInactivePptStatusSince = DateTime.MinValue;
     private TimerState _lastObservedTimerState;
@@ -626,9 +619,9 @@ public partial class MainWindow : Window
         => key == Key.OemComma && modifiers == ModifierKeys.Control;
 
     /// <summary>
-    /// True only on a transition into Running from Stopped or DelayedStart. Example: Paused to
-    /// Running gives false, so resuming does not trigger it; a connected client never triggers it
-    /// either.
+    /// True only on a transition into Running from NotStarted or Stopped (a scheduled start keeps
+    /// NotStarted until it fires). Example: Paused to Running gives false, so resuming does not
+    /// trigger it; a connected client never triggers it either.
     /// </summary>
     internal static bool ShouldHidePersonalMessagingAppsOnTimerStart(
         bool isEnabled,
@@ -639,7 +632,7 @@ public partial class MainWindow : Window
         return isEnabled
             && !isConnectedAsClient
             && currentState == TimerState.Running
-            && previousState is TimerState.Stopped or TimerState.DelayedStart;
+            && previousState is TimerState.NotStarted or TimerState.Stopped;
     }
 
     /// <summary>

@@ -23,6 +23,12 @@ public sealed record AppPreferences
     public string SelectedOverlayScreenDeviceName { get; init; } = "";
     public string OverlaySize { get; init; } = "Small";
     public bool EnableHapticFeedback { get; init; }
+    /// <summary>The main window's normal-state placement; null until the window first closes.</summary>
+    public double? WindowLeft { get; init; }
+    public double? WindowTop { get; init; }
+    public double? WindowWidth { get; init; }
+    public double? WindowHeight { get; init; }
+    public bool WindowMaximized { get; init; }
 }
 
 public static class AppPreferenceService
