@@ -4101,7 +4101,7 @@ namespace Timerinator.ViewModels
             Tick?.Invoke(this, EventArgs.Empty);
         }
 
-        private static int FindMatchingSectionIndex(
+        internal static int FindMatchingSectionIndex(
             Services.PowerPoint.PptSectionInfo sourceSection,
             int sourceIndex,
             IReadOnlyList<PresentationSection> existingSections,
@@ -4136,7 +4136,7 @@ namespace Timerinator.ViewModels
                 : -1;
         }
 
-        private static bool ApplyPowerPointSectionData(
+        internal static bool ApplyPowerPointSectionData(
             PresentationSection section,
             Services.PowerPoint.PptSectionInfo sourceSection,
             int sectionIndex,
@@ -4215,7 +4215,7 @@ namespace Timerinator.ViewModels
             _ => PresentationSectionType.Slides,
         };
 
-        private static PresentationSection CreateTimerSectionFromPowerPoint(Services.PowerPoint.PptSectionInfo section, int index)
+        internal static PresentationSection CreateTimerSectionFromPowerPoint(Services.PowerPoint.PptSectionInfo section, int index)
         {
             // A new section defaults to DefaultQaMinimumSeconds when the slide show gives no
             // duration, and to a fallback colour by position.

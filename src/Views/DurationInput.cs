@@ -14,9 +14,21 @@ internal static class DurationInput
 {
     /// <summary>
     /// totalSeconds is 0 whenever the method returns, except after a successful parse; emptyAsZero
-    /// decides whether blank input counts as success.
+    /// decides whether blank input counts as success, and with allowZero false a duration of zero
+    /// is rejected.
     /// </summary>
-    public static bool TryParseSeconds(string? text, out int totalSeconds, bool emptyAsZero = false)
+    public static bool TryParseSeconds(string? text, out int totalSeconds, bool emptyAsZero = false, bool allowZero = true)
+    {
+        if (TryParseAnySeconds(text, out totalSeconds, emptyAsZero) && (allowZero || totalSeconds > 0))
+        {
+            return true;
+        }
+
+        totalSeconds = 0;
+        return false;
+    }
+
+    private static bool TryParseAnySeconds(string? text, out int totalSeconds, bool emptyAsZero)
     {
         totalSeconds = 0;
         text = text?.Trim() ?? string.Empty;

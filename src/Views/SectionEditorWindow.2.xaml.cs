@@ -12,7 +12,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
-using Timerinator.Converters;
 using Timerinator.Models;
 using Timerinator.Services;
 using Timerinator.ViewModels;

@@ -30,6 +30,21 @@ public sealed class DurationInputTests
         Assert.Equal(0, parsed);
     }
 
+    /// <summary>
+    /// SectionRow and BreakRow read their text with allowZero: false, so a row typed as "0:00"
+    /// falls back to its default length (5 minutes, 15 for a break) instead of lasting nothing.
+    /// </summary>
+    [Fact]
+    public void ZeroDurationIsRejectedWhenNotAllowed()
+    {
+        Assert.False(DurationInput.TryParseSeconds("0:00", out var rejected, allowZero: false));
+        Assert.Equal(0, rejected);
+        Assert.True(DurationInput.TryParseSeconds("0:00", out var zero));
+        Assert.Equal(0, zero);
+        Assert.True(DurationInput.TryParseSeconds("0:00:01", out var oneSecond, allowZero: false));
+        Assert.Equal(1, oneSecond);
+    }
+
     [Fact]
     public void BlankCountsAsZeroOnlyWhenAsked()
     {
