@@ -762,6 +762,24 @@ public partial class TimerDisplay
         InvalidateVisual();
     }
 
+    /// <summary>
+    /// Runs the 500 ms repaint timer only while something drawn follows the wall clock between
+    /// model ticks: the overview bar's session-time warning pulse, or the slide-maximum bar
+    /// blinking past its limit. A suspended display or an empty timer stops it.
+    /// </summary>
+    private void UpdateSessionTimeWarningTimer(MainViewModel vm)
+    {
+        bool needsTimer = !IsLiveRenderingSuspended
+            && !vm.IsSharedSessionEnded
+            && vm.Sections.Count > 0
+            && (GetSessionTimeWarningVisual(vm.TotalRemainingDisplay, vm.IsTotalOvertime, vm.State == TimerState.Running) is not null
+                || (vm.CanNavigateSlidesAsSpeaker && vm.IsCurrentSlideOvertime));
+        if (!needsTimer)
+            _sessionTimeWarningTimer.Stop();
+        else if (!_sessionTimeWarningTimer.IsEnabled)
+            _sessionTimeWarningTimer.Start();
+    }
+
     // ── Mouse Input ──────────────────────────────────────────────────────
 
     protected override HitTestResult? HitTestCore(PointHitTestParameters hitTestParameters)

@@ -10,6 +10,7 @@
  */
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -730,6 +731,80 @@ public partial class TimerDisplay : FrameworkElement
 
     private static Brush SolidBrush(Color c) => new SolidColorBrush(c);
 
+    private static readonly Typeface RegularTypeface = new(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
+    private static readonly Typeface BoldTypeface = new(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
+    /// <summary>
+    /// The DPI scale of the last render, so the static text helpers measure text the way the
+    /// screen shows it.
+    /// </summary>
+    private static double _pixelsPerDip = 1.0;
+
+    /// <summary>
+    /// Every text of the control goes through here: Segoe UI, regular or bold, left to right, in
+    /// the UI culture, filled with the given colour.
+    /// </summary>
+    private static FormattedText MakeFormattedText(string text, double fontSize, Color color, bool bold = false)
+    {
+        return new FormattedText(
+            text,
+            CultureInfo.CurrentUICulture,
+            FlowDirection.LeftToRight,
+            bold ? BoldTypeface : RegularTypeface,
+            fontSize,
+            SolidBrush(color),
+            _pixelsPerDip);
+    }
+
+    /// <summary>
+    /// Returns the text unchanged when it fits maxWidth, otherwise the longest start of it that
+    /// fits with "…" added, measured with the font it will be drawn in. An empty string means not
+    /// even the ellipsis fits.
+    /// </summary>
+    private static string FitTextToWidth(string text, double fontSize, double maxWidth, Color color, bool bold)
+    {
+        if (string.IsNullOrEmpty(text) || MakeFormattedText(text, fontSize, color, bold).Width <= maxWidth)
+            return text;
+
+        // Binary search over the number of characters kept; 0 tries the ellipsis alone.
+        var best = string.Empty;
+        var low = 0;
+        var high = text.Length - 1;
+        while (low <= high)
+        {
+            var kept = (low + high) / 2;
+            var candidate = text[..kept].TrimEnd() + "…";
+            if (MakeFormattedText(candidate, fontSize, color, bold).Width <= maxWidth)
+            {
+                best = candidate;
+                low = kept + 1;
+            }
+            else
+            {
+                high = kept - 1;
+            }
+        }
+
+        return best;
+    }
+
+    /// <summary>
+    /// m:ss below an hour and h:mm:ss from an hour up; 95 s gives 1:35 and 3725 s gives 1:02:05.
+    /// Part seconds round up, so a countdown reads 0:00 only once it has run out.
+    /// </summary>
+    private static string FormatTime(TimeSpan t)
+    {
+        var totalSeconds = (long)Math.Max(0, Math.Ceiling(t.TotalSeconds - 0.001));
+        var hours = totalSeconds / 3600;
+        var minutes = totalSeconds / 60 % 60;
+        var seconds = totalSeconds % 60;
+        return hours > 0 ? $"{hours}:{minutes:00}:{seconds:00}" : $"{minutes}:{seconds:00}";
+    }
+
+    /// <summary>
+    /// The text colour, white or near-black, that reads best on the given fill.
+    /// </summary>
+    private static Color ContrastText(Color background) => GetReadableTextColor(background);
+
     private static double GetSpeakerPanelCornerRadius(double scale)
     {
         return 8 * scale;
@@ -747,6 +822,7 @@ public partial class TimerDisplay : FrameworkElement
         // The timestamp is taken before any layout work, so the slow-render log measures the whole
         // pass.
         var renderStartTimestamp = Stopwatch.GetTimestamp();
+        _pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         var width = ActualWidth;
         var height = ActualHeight;
         if (width < 4 || height < 4)
@@ -786,6 +862,13 @@ public partial class TimerDisplay : FrameworkElement
         _overviewMarkerHitRegions.Clear();
         _calloutRects.Clear();
         _calloutToolTips.Clear();
+        // These are refilled only by the parts of the timer that draw them, so the screens that
+        // return early below, and a signal no longer shown, leave no clickable areas behind.
+        _centerActionButtons.Clear();
+        _innerCircleHitRects.Clear();
+        _speakerMarkerCache.Clear();
+        _speakerRingSegmentCache.Clear();
+        _signalOverlayRect = Rect.Empty;
 
         if (vm?.IsSharedSessionEnded == true)
         {

@@ -156,6 +156,124 @@ public partial class TimerDisplay : FrameworkElement
         dc.DrawText(subtitle, new Point(cx - subtitle.Width / 2, blockTop + heading.Height + gap));
     }
 
+    /// <summary>
+    /// Draws the centre of a live timer as one block: a title (the section, the break, or the
+    /// delayed-start countdown), the time left in large type, and, when the section's allocation
+    /// was adjusted away from its plan, the planned length beneath. Lines that need explaining
+    /// leave their bounds and tooltip in _innerCircleHitRects.
+    /// </summary>
+    private void DrawCentreText(DrawingContext dc, double cx, double cy, double radius, MainViewModel vm, PresentationSection? section)
+    {
+        _innerCircleHitRects.Clear();
+
+        string title;
+        string? titleTip = null;
+        TimeSpan timeLeft;
+        string timeTip;
+        string? detail = null;
+        string? detailTip = null;
+        if (vm.IsDelayedStartActive)
+        {
+            title = "Starting in";
+            timeLeft = vm.DelayedStartRemaining ?? TimeSpan.Zero;
+            timeTip = "Delayed start\nThe timer starts when this countdown ends.";
+        }
+        else if (vm.IsOnBreak && vm.CurrentBreak is { } currentBreak)
+        {
+            title = vm.IsBreakDelayedResumeActive ? "Resuming in" : currentBreak.Name;
+            titleTip = $"Break\n{currentBreak.Name}";
+            timeLeft = vm.BreakRemaining;
+            timeTip = vm.IsBreakDelayedResumeActive ? "Time until the presentation resumes" : "Break time left";
+        }
+        else if (section is not null)
+        {
+            title = section.Name;
+            titleTip = $"Current section\n{section.Name}";
+            // Remaining turns negative past the allocation, and is then shown as time over.
+            timeLeft = section.Remaining;
+            timeTip = vm.IsCurrentSectionOvertime ? "Time over this section's allocation" : "Time left in this section";
+            // A section whose allocation differs from its plan by at least
+            // AdjustedTimeThresholdSeconds shows the planned length under the time.
+            if (Math.Abs((section.AllocatedDuration - section.OriginalDuration).TotalSeconds) >= AdjustedTimeThresholdSeconds)
+            {
+                detail = $"Planned {FormatTime(section.OriginalDuration)}";
+                detailTip = $"Adjusted time\nThis section now has {FormatTime(section.AllocatedDuration)} of its planned {FormatTime(section.OriginalDuration)}.";
+            }
+        }
+        else
+        {
+            return;
+        }
+
+        // The colours are the ones the pie behind the text was drawn with.
+        var foreground = GetReadableCentreForegroundColor(GetCentreBackgroundColor(vm, section));
+        var subtle = SysColor.FromArgb(215, foreground.R, foreground.G, foreground.B);
+        // Lines may take 1.5 radii of width, which keeps them inside the circle.
+        var maxWidth = radius * 1.5;
+        var titleSize = Math.Max(11, radius * 0.15);
+        var timeSize = Math.Max(18, radius * 0.42);
+        var timeString = timeLeft < TimeSpan.Zero ? "-" + FormatTime(timeLeft.Negate()) : FormatTime(timeLeft);
+        var timeFt = MakeFormattedText(timeString, timeSize, foreground, bold: true);
+        // A long time such as 1:02:05 is drawn smaller rather than past the circle's edge.
+        if (timeFt.Width > maxWidth)
+            timeFt = MakeFormattedText(timeString, timeSize * maxWidth / timeFt.Width, foreground, bold: true);
+        var fittedTitle = FitTextToWidth(title, titleSize, maxWidth, subtle, true);
+        var titleFt = string.IsNullOrWhiteSpace(fittedTitle) ? null : MakeFormattedText(fittedTitle, titleSize, subtle, bold: true);
+        var detailFt = detail is null ? null : MakeFormattedText(detail, Math.Max(10, radius * 0.12), subtle);
+
+        // The lines are stacked and the stack is centred on the circle.
+        var gap = radius * 0.03;
+        var blockHeight = (titleFt is null ? 0 : titleFt.Height + gap) + timeFt.Height + (detailFt is null ? 0 : gap + detailFt.Height);
+        var y = cy - blockHeight / 2;
+        foreach (var (text, tip) in new[] { (titleFt, titleTip), (timeFt, timeTip), (detailFt, detailTip) })
+        {
+            if (text is null)
+                continue;
+
+            var bounds = new Rect(cx - text.Width / 2, y, text.Width, text.Height);
+            dc.DrawText(text, bounds.TopLeft);
+            if (tip is not null)
+                _innerCircleHitRects.Add((bounds, tip));
+            y += text.Height + gap;
+        }
+    }
+
+    /// <summary>
+    /// Covers the centre with the hovered bar section's colour and lists the section's name, its
+    /// allocated length, its slides and how much of it has run, in the text colour that reads
+    /// best on that colour.
+    /// </summary>
+    private static void DrawSectionHoverOverlay(DrawingContext dc, double cx, double cy, double radius, PresentationSection section)
+    {
+        var sectionColor = ParseColor(section.ColorHex);
+        dc.DrawEllipse(SolidBrush(SysColor.FromArgb(240, sectionColor.R, sectionColor.G, sectionColor.B)), null, new Point(cx, cy), radius, radius);
+
+        var foreground = GetReadableTextColor(sectionColor);
+        var subtle = GetSubtleReadableTextColor(sectionColor);
+        // Lines may take HoverOverlayTextWidthFactor radii of width, which keeps them inside the
+        // circle.
+        var maxWidth = radius * HoverOverlayTextWidthFactor;
+        var nameSize = Math.Max(12, radius * 0.16);
+        var detailSize = Math.Max(10, radius * 0.1);
+        var slides = section.IsTimeBlock ? "Time block" : section.Slides == 1 ? "1 slide" : $"{section.Slides} slides";
+        var progress = section.Elapsed > TimeSpan.Zero ? $"{FormatTime(section.Elapsed)} elapsed" : "Not started";
+        var lines = new[]
+        {
+            MakeFormattedText(FitTextToWidth(section.Name, nameSize, maxWidth, foreground, true), nameSize, foreground, bold: true),
+            MakeFormattedText(FormatTime(section.AllocatedDuration), Math.Max(16, radius * 0.3), foreground, bold: true),
+            MakeFormattedText(slides, detailSize, subtle),
+            MakeFormattedText(progress, detailSize, subtle)
+        };
+
+        var gap = radius * 0.03;
+        var y = cy - (lines.Sum(line => line.Height) + gap * (lines.Length - 1)) / 2;
+        foreach (var line in lines)
+        {
+            dc.DrawText(line, new Point(cx - line.Width / 2, y));
+            y += line.Height + gap;
+        }
+    }
+
     // ===== Shared section-label drawing helper =====
     private static void DrawSectionLabelInside(
         DrawingContext dc,
@@ -276,6 +394,61 @@ public partial class TimerDisplay : FrameworkElement
             // degrees.
             var angle = (double)i / slideCount * 360.0;
             dc.DrawLine(tickPen, Polar(cx, cy, tickInner, angle), Polar(cx, cy, tickOuter, angle));
+        }
+    }
+
+    /// <summary>
+    /// Marks the breaks that fall inside the current section just inside the slide ticks. The
+    /// ring stands for the section's time here, as the spent pie does, so a break sits where the
+    /// pie's edge will be when it is due. Each marker joins _breakMarkerHitRegions, so, like its
+    /// twin on the overview bar, it shows the break's tooltip and starts the break when clicked.
+    /// </summary>
+    private void DrawInnerBreakMarkers(
+        DrawingContext dc,
+        double cx, double cy,
+        double radius,
+        MainViewModel vm)
+    {
+        var section = vm.CurrentSection;
+        var breaks = vm.BreakCallouts;
+        if (section is null || breaks.Count == 0)
+            return;
+
+        var sectionSeconds = section.AllocatedDuration.TotalSeconds;
+        if (sectionSeconds <= 0)
+            return;
+
+        // Break offsets count section seconds from the session start, so the current section
+        // begins after the allocations of all earlier sections.
+        var sectionStart = 0.0;
+        for (var i = 0; i < vm.CurrentSectionIndex && i < vm.Sections.Count; i++)
+            sectionStart += Math.Max(0, vm.Sections[i].AllocatedDuration.TotalSeconds);
+
+        // e.g. radius 200 gives icons of radius 9 centred 176 from the middle, clear of the ticks
+        // that reach in to 185.
+        var iconRadius = Math.Max(8, radius * 0.045);
+        var iconDistance = radius - Math.Max(9, radius * 0.075) - iconRadius;
+        var outlinePen = new Pen(SolidBrush(SysColor.FromArgb(230, 28, 28, 28)), 1);
+        outlinePen.Freeze();
+
+        foreach (var breakCallout in breaks)
+        {
+            // A break on a section boundary belongs to both sections and shows at the top of
+            // either ring.
+            var offsetInSection = breakCallout.TimelineOffsetSeconds - sectionStart;
+            if (offsetInSection < 0 || offsetInSection > sectionSeconds)
+                continue;
+
+            var center = Polar(cx, cy, iconDistance, offsetInSection / sectionSeconds * 360);
+            // The colours are the overview bar's: current, then completed, then upcoming.
+            var fill = breakCallout.IsCurrent
+                ? SysColor.FromRgb(255, 235, 59)
+                : breakCallout.IsComplete
+                    ? SysColor.FromArgb(210, 96, 96, 96)
+                    : SysColor.FromArgb(245, 255, 193, 7);
+            dc.DrawEllipse(SolidBrush(fill), outlinePen, center, iconRadius, iconRadius);
+            DrawBreakIcon(dc, new Rect(center.X - iconRadius * 0.66, center.Y - iconRadius * 0.66, iconRadius * 1.32, iconRadius * 1.32), MBrushes.Black);
+            _breakMarkerHitRegions.Add((center, Math.Max(14, iconRadius * 1.4), BreakToolTip(vm, breakCallout), breakCallout.BreakIndex));
         }
     }
 
@@ -586,6 +759,49 @@ public partial class TimerDisplay : FrameworkElement
             markerIndex++;
         }
     }
+
+    /// <summary>
+    /// The speaker markers' pop after a section change, an ease-out-back: 0 at the start, an
+    /// overshoot to about 1.1 past the middle, and exactly 1 from t = 1 on, the idle state.
+    /// </summary>
+    private static double ComputePopScale(double t)
+    {
+        if (t >= 1)
+            return 1.0;
+
+        const double overshoot = 1.70158;
+        var u = Math.Max(0, t) - 1;
+        return 1 + (overshoot + 1) * u * u * u + overshoot * u * u;
+    }
+
+    /// <summary>
+    /// Draws one speaker tab: a line in the speaker's colour from innerR out to the tab at
+    /// tabOuterR, then the speaker's avatar there with markerSize as its radius. A hovered tab is
+    /// 1.9 times that size, as the hit cache assumes; otherwise the pop scale sets it.
+    /// </summary>
+    private static void DrawSpeakerMarker(
+        DrawingContext dc,
+        double cx, double cy,
+        double innerR,
+        double tabOuterR,
+        double angleDeg,
+        double markerSize,
+        double popScale,
+        Speaker speaker,
+        bool isHovered)
+    {
+        var size = isHovered ? markerSize * 1.9 : markerSize * popScale;
+        if (size < 0.5)
+            return;
+
+        var speakerColor = ParseColor(speaker.ColorHex);
+        var center = Polar(cx, cy, tabOuterR, angleDeg);
+        var linePen = new Pen(SolidBrush(SysColor.FromArgb(230, speakerColor.R, speakerColor.G, speakerColor.B)), Math.Max(2, markerSize * 0.2));
+        linePen.Freeze();
+        dc.DrawLine(linePen, Polar(cx, cy, innerR, angleDeg), center);
+        DrawSpeakerAvatar(dc, center, size, speaker, Math.Max(1.5, size * 0.12), 255);
+    }
+
     private void DrawInnerCurrentSlideMarker(
         DrawingContext dc,
         double cx, double cy,

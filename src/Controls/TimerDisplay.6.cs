@@ -613,6 +613,51 @@ public partial class TimerDisplay : System.Windows.FrameworkElement
     }
 
     /// <summary>
+    /// Maps a point on the session timeline, in section seconds from the start, to an x on the
+    /// bar. In relative mode the bar is the session to scale, as for the time arrow; with equal
+    /// blocks the point is placed inside the block whose time span holds it. Offsets outside the
+    /// timeline clamp to the bar's ends.
+    /// </summary>
+    private static double OverviewXFromTimelineOffset(
+        MainViewModel vm,
+        Rect barRect,
+        IReadOnlyList<TimelineSectionBlock> sectionBlocks,
+        SessionTimelineLayoutMode layout,
+        double offsetSeconds)
+    {
+        if (sectionBlocks.Count == 0)
+            return barRect.X;
+
+        if (layout == SessionTimelineLayoutMode.RelativeSectionSizes)
+        {
+            double totalSeconds = Math.Max(1, vm.TotalDuration.TotalSeconds);
+            return barRect.X + barRect.Width * Math.Clamp(offsetSeconds / totalSeconds, 0, 1);
+        }
+
+        // The first block whose span reaches the offset holds it, so a break between two sections
+        // sits at the end of the earlier one. For example, 90 s into blocks of 60 s and 120 s is a
+        // quarter of the way along the second block.
+        TimelineSectionBlock block = sectionBlocks.FirstOrDefault(candidate => offsetSeconds <= candidate.StartSeconds + candidate.DurationSeconds)
+            ?? sectionBlocks[^1];
+        double fraction = Math.Clamp((offsetSeconds - block.StartSeconds) / block.DurationSeconds, 0, 1);
+        return block.Block.Left + block.Block.Width * fraction;
+    }
+
+    /// <summary>
+    /// The tooltip of a break marker: its name and length, when it is planned for if it has a set
+    /// time, and whether it is under way, done or still to come. OnMouseMove adds the click hint.
+    /// </summary>
+    private static string BreakToolTip(MainViewModel vm, BreakCalloutInfo breakItem)
+    {
+        string text = breakItem.DurationMinutes > 0
+            ? $"{breakItem.Name} ({breakItem.DurationMinutes} min)"
+            : breakItem.Name;
+        if (breakItem.BreakIndex >= 0 && breakItem.BreakIndex < vm.Breaks.Count && vm.Breaks[breakItem.BreakIndex].SpecificTime is TimeOnly plannedAt)
+            text += $"\nPlanned for {plannedAt:HH:mm}";
+        return text + (breakItem.IsCurrent ? "\nIn progress" : breakItem.IsComplete ? "\nCompleted" : "\nUpcoming");
+    }
+
+    /// <summary>
     /// Joins a marker to its point on the bar top. A marker shifted sideways by more than half a
     /// pixel gets a slanted segment up to the elbow height, then a vertical segment up to the
     /// marker's lower edge. An unshifted one gets a single vertical line.

@@ -257,32 +257,40 @@ public partial class TimerDisplay : FrameworkElement
         var connectedColor = Color.FromRgb(102, 187, 106);
         var disconnectedColor = Color.FromArgb(220, 210, 210, 210);
 
-        // Returns the widest line either card will show: the headers alone, and the name and run
-        // note each offset by the avatar and its 16*scale gap. An empty snapshot measures 0.
+        // The card renderer reads every size, colour and the drawing target from one metrics
+        // value; the width, motion and row fields are filled in once they are worked out below.
+        var metrics = new SpeakerRenderMetrics
+        {
+            dc = dc,
+            vm = vm,
+            scale = scale,
+            panelPad = panelPad,
+            avatarSize = avatarSize,
+            headerFs = headerFs,
+            nameFs = nameFs,
+            subFs = subFs,
+            panelX = panelX,
+            cornerR = cornerR,
+            detailedCardH = detailedCardH,
+            compactCardH = compactCardH,
+            headerColor = headerColor,
+            cardBackground = cardBackground,
+            cardBorder = cardBorder,
+            nameColor = nameColor,
+            connectedColor = connectedColor,
+            disconnectedColor = disconnectedColor
+        };
+
+        // Returns the widest line either card will show, as the card renderer measures it. An
+        // empty snapshot measures 0.
         double MeasureSnapshotContentWidth(SpeakerPanelSnapshot snapshot)
         {
-            var results = new List<double>();
-
-            if (snapshot.Current is not null)
-            {
-                results.Add(MakeFormattedText("CURRENT PRESENTER", headerFs, headerColor, false).Width);
-                results.Add(MakeFormattedText(DisplaySpeakerName(vm, snapshot.Current), nameFs, nameColor, false).Width + avatarSize + 16 * scale);
-                results.Add(MakeFormattedText(snapshot.CurrentRun ?? string.Empty, subFs, Color.FromArgb(230, 220, 220, 220), false).Width + avatarSize + 16 * scale);
-            }
-
-            if (snapshot.Next is not null && snapshot.SlidesUntilNext > 0)
-            {
-                results.Add(MakeFormattedText("NEXT PRESENTER", headerFs, headerColor, false).Width);
-                results.Add(MakeFormattedText(DisplaySpeakerName(vm, snapshot.Next), nameFs, nameColor, false).Width + avatarSize + 16 * scale);
-                results.Add(MakeFormattedText(snapshot.NextRun ?? string.Empty, subFs, Color.FromArgb(230, 220, 220, 220), false).Width + avatarSize + 16 * scale);
-            }
-
-            return results.Count == 0 ? 0 : results.Max();
+            return MeasureSpeakerPanelRequiredWidth(snapshot, ref metrics);
         }
 
-        double MeasureCardHeight(Speaker speaker, string? runNote)
+        double MeasureCardHeight(Speaker speaker, SpeakerSlideRunInfo? slideRun)
         {
-            return string.IsNullOrWhiteSpace(runNote) ? compactCardH : detailedCardH;
+            return GetDetailedSpeakerCardHeight(speaker, slideRun, ref metrics);
         }
 
         var targetContentWidth = MeasureSnapshotContentWidth(target);
@@ -292,8 +300,7 @@ public partial class TimerDisplay : FrameworkElement
             targetContentWidth = Math.Max(targetContentWidth, MeasureSnapshotContentWidth(_previousSpeakerPanelSnapshot));
         // The width is at least 260*scale but is capped at the larger of 180*scale and 34% of the
         // control width. For example, at scale 1 with content 400 and pads 24, the panel asks for
-        // 424. On a 1000-wide control the cap of 340 wins, and long names are then trimmed by
-        // MaxTextWidth.
+        // 424. On a 1000-wide control the cap of 340 wins.
         var panelW = Math.Min(Math.Max(260 * scale, targetContentWidth + panelPad * 2), Math.Max(180 * scale, ActualWidth * 0.34));
         // Elapsed switch time is turned into 0..1 progress and eased with EaseOutCubic, which
         // drives both card motion and opacity.
@@ -303,10 +310,15 @@ public partial class TimerDisplay : FrameworkElement
         var currentY = panelY;
         // The next card sits one card height plus rowGap below the current card. rowTravel is that
         // distance, which a card moves when the next presenter becomes current. For example, at
-        // scale 1 with a run note it is 130+24 = 154.
+        // scale 1 with a detailed card it is 130+24 = 154.
         var currentCardH = MeasureCardHeight(target.Current, target.CurrentRun);
         var nextY = panelY + currentCardH + rowGap;
         var rowTravel = nextY - currentY;
+        metrics.panelW = panelW;
+        metrics.eased = eased;
+        metrics.currentY = currentY;
+        metrics.nextY = nextY;
+        metrics.rowTravel = rowTravel;
 
         // During a switch only the transition is drawn, and the static layout below is skipped.
         if (_previousSpeakerPanelSnapshot is not null && progress < 1)
@@ -324,68 +336,22 @@ public partial class TimerDisplay : FrameworkElement
             DrawNextCard(target.Next, target.NextRun, nextY, 1);
         }
 
-        void DrawSpeakerCard(double cardTop, string header, Speaker speaker, string? runNote, double opacity, Color accent)
+        void DrawCurrentCard(Speaker speaker, SpeakerSlideRunInfo? slideRun, double top, double opacity)
         {
-            var cardH = MeasureCardHeight(speaker, runNote);
-            // Each colour's alpha is scaled by opacity and truncated to a byte. For example, the
-            // border's 90 at opacity 0.5 becomes 45, so the whole card fades together.
-            var cardBorderPen = new Pen(SolidBrush(Color.FromArgb((byte)(cardBorder.A * opacity), cardBorder.R, cardBorder.G, cardBorder.B)), 1);
-            cardBorderPen.Freeze();
-            dc.DrawRoundedRectangle(SolidBrush(Color.FromArgb((byte)(cardBackground.A * opacity), cardBackground.R, cardBackground.G, cardBackground.B)), cardBorderPen, new Rect(panelX, cardTop, panelW, cardH), cornerR, cornerR);
-            // A 3-unit accent stripe marks the card's left edge, blue for the current presenter
-            // and amber for the next.
-            dc.DrawRectangle(SolidBrush(Color.FromArgb((byte)(accent.A * opacity), accent.R, accent.G, accent.B)), null, new Rect(panelX, cardTop, 3, cardH));
-
-            var headerText = MakeFormattedText(header, headerFs, Color.FromArgb((byte)(headerColor.A * opacity), headerColor.R, headerColor.G, headerColor.B), false);
-            dc.DrawText(headerText, new Point(panelX + panelPad, cardTop + panelPad * 0.55));
-
-            var contentTop = cardTop + panelPad * 0.55 + headerText.Height + 6 * scale;
-            DrawSpeakerAvatar(dc, new Point(panelX + panelPad + avatarSize / 2, contentTop + avatarSize / 2), avatarSize / 2, speaker, Math.Max(2 * scale, 2.5), (byte)(255 * opacity));
-
-            var textX = panelX + panelPad + avatarSize + 16 * scale;
-            // The text width is kept at least 1 so MaxTextWidth stays positive when the panel is
-            // narrower than the avatar column.
-            var textW = Math.Max(1, panelX + panelW - panelPad - textX);
-
-            var nameText = MakeFormattedText(DisplaySpeakerName(vm, speaker), nameFs, Color.FromArgb((byte)(nameColor.A * opacity), nameColor.R, nameColor.G, nameColor.B), false);
-            // Names wrap to at most two lines and are then cut with a character ellipsis.
-            nameText.MaxTextWidth = textW;
-            nameText.MaxLineCount = 2;
-            nameText.Trimming = TextTrimming.CharacterEllipsis;
-            dc.DrawText(nameText, new Point(textX, contentTop));
-
-            if (!string.IsNullOrWhiteSpace(runNote))
-            {
-                var sub = MakeFormattedText(runNote, subFs, Color.FromArgb((byte)(230 * opacity), 220, 220, 220), false);
-                sub.MaxTextWidth = textW;
-                dc.DrawText(sub, new Point(textX, contentTop + nameText.Height + 4 * scale));
-            }
+            RenderAnimatedSpeakerCard(speaker, slideRun, top, opacity, ref metrics);
         }
 
-        void DrawCurrentCard(Speaker speaker, string? runNote, double top, double opacity)
+        void DrawNextCard(Speaker speaker, SpeakerSlideRunInfo? slideRun, double top, double opacity)
         {
-            DrawSpeakerCard(top, "CURRENT PRESENTER", speaker, runNote, opacity, Color.FromArgb(180, 128, 178, 248));
+            RenderAnimatedNextSpeakerCard(speaker, slideRun, top, opacity, ref metrics);
         }
 
-        void DrawNextCard(Speaker speaker, string? runNote, double top, double opacity)
-        {
-            DrawSpeakerCard(top, "NEXT PRESENTER", speaker, runNote, opacity, Color.FromArgb(190, 222, 184, 65));
-        }
-
-        // The old current card slides up by rowTravel and fades out, while the new current card
-        // rises from the next slot into the current slot and fades in. The new next card fades in
-        // where it stands. At eased 0.5 with rowTravel 154, the old card sits 77 above currentY at
-        // opacity 0.5.
+        // The old current card slides up by rowTravel and fades out, while the incoming cards
+        // rise into their rows and fade in; RenderSpeakerCardTransition works out each card's
+        // path from the two snapshots.
         void DrawTransition(SpeakerPanelSnapshot previous, SpeakerPanelSnapshot current)
         {
-            if (previous.Current is not null)
-                DrawCurrentCard(previous.Current, previous.CurrentRun, currentY - rowTravel * eased, 1 - eased);
-
-            if (current.Current is not null)
-                DrawCurrentCard(current.Current, current.CurrentRun, nextY - rowTravel * eased, eased);
-
-            if (current.Next is not null && current.SlidesUntilNext > 0)
-                DrawNextCard(current.Next, current.NextRun, nextY, eased);
+            RenderSpeakerCardTransition(previous, current, ref metrics);
         }
     }
 

@@ -72,4 +72,92 @@ public partial class TimerDisplay : FrameworkElement
         TimeSpan PulsePeriod,
         double MinimumOpacity,
         double MaximumOpacity);
+    /// <summary>
+    /// The step asked for by a centre slide button: -1 for the previous slide, 1 for the next.
+    /// </summary>
+    public sealed class SlideNavigationRequestedEventArgs(int direction) : EventArgs
+    {
+        public int Direction { get; } = direction;
+    }
+    /// <summary>
+    /// What a centre button does: slide steps and timer commands on a live timer, and the
+    /// new, open and edit requests of the empty screen.
+    /// </summary>
+    private enum CenterAction
+    {
+        PreviousSlide,
+        NextSlide,
+        Play,
+        Stop,
+        Pause,
+        Resume,
+        Restart,
+        Break,
+        BreakDelayedStart,
+        EndBreak,
+        DelayedStart,
+        EditTimer,
+        NewTimer,
+        OpenTimer
+    }
+    /// <summary>
+    /// One button of the empty screen: its action, its caption and where it is drawn.
+    /// </summary>
+    private sealed record CenterEmptyButton(
+        CenterAction Action,
+        string Text,
+        Rect Bounds);
+    /// <summary>
+    /// The session time warning tiers, from the tightest to the widest.
+    /// </summary>
+    internal enum SessionTimeWarningLevel
+    {
+        OneMinute,
+        TwoMinutes,
+        FiveMinutes
+    }
+    /// <summary>
+    /// The speaker panel's layout, colours, drawing context and view model, filled once per render
+    /// by DrawNextSpeakerCallout and passed by reference to the card renderer.
+    /// </summary>
+    private struct SpeakerRenderMetrics
+    {
+        public DrawingContext dc;
+        public MainViewModel vm;
+        public double scale;
+        public double panelPad;
+        public double avatarSize;
+        public double headerFs;
+        public double nameFs;
+        public double subFs;
+        public double panelX;
+        public double panelW;
+        public double cornerR;
+        public double detailedCardH;
+        public double compactCardH;
+        public double currentY;
+        public double nextY;
+        public double rowTravel;
+        public double eased;
+        public Color headerColor;
+        public Color cardBackground;
+        public Color cardBorder;
+        public Color nameColor;
+        public Color connectedColor;
+        public Color disconnectedColor;
+    }
+    /// <summary>
+    /// The handle SuspendLiveRendering returns. Disposing it releases its one level of suspension;
+    /// a second Dispose does nothing, so a handle can never release another one's level.
+    /// </summary>
+    private sealed class LiveRenderingSuspension(TimerDisplay owner) : IDisposable
+    {
+        private TimerDisplay? _owner = owner;
+
+        public void Dispose()
+        {
+            _owner?.ResumeLiveRendering();
+            _owner = null;
+        }
+    }
 }

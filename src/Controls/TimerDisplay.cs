@@ -17,7 +17,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Timerinator.ViewModels;
-using Timerinator.Diagnostics;
 using Timerinator.Models;
 
 namespace Timerinator.Controls;
