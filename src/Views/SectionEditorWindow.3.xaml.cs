@@ -85,6 +85,7 @@ public partial class SectionEditorWindow : Window, INotifyPropertyChanged
     private async void SectionEditorWindow_Loaded(object sender, RoutedEventArgs e)
     {
         LogPerformance($"SectionEditor loaded. ElapsedMs={Stopwatch.GetElapsedTime(_constructorStartTimestamp).TotalMilliseconds:F0}");
+        UpdateSpeakerSearchResults();
         try
         {
             await ResolveBreakSlideIndexesAsync();
