@@ -567,7 +567,8 @@ namespace Timerinator
         /// <summary>
         /// Reads the open presentation's embedded timer first; on success it loads the timer and
         /// starts the associated slide show. New sections are created only for a presentation that
-        /// had no timer data when listed and returned no read error now.
+        /// had no timer data when listed (PowerPoint reports a deck without a timer as unreadable
+        /// too, so the read error alone does not refuse).
         /// </summary>
         private bool OpenSelectedPowerPointTimerInstance(PowerPointTimerPresentationOption selected)
         {
@@ -582,9 +583,9 @@ namespace Timerinator
                 return loaded;
             }
 
-            // If the earlier probe saw timer data or a read error came back, creation is refused
-            // and a failure is shown, so existing embedded data is not replaced.
-            if (selected.HasTimerData || !string.IsNullOrWhiteSpace(readError))
+            // If the earlier probe saw timer data, creation is refused and a failure is shown, so
+            // existing embedded data is not replaced.
+            if (selected.HasTimerData)
             {
                 ShowOpenPresentationTimerReadFailure(readError ?? "PowerPoint found the open presentation, but Timerinator could not read its current embedded timer metadata.");
                 return false;

@@ -23,6 +23,8 @@ namespace Timerinator;
 
 public partial class MainWindow
 {
+    private Rect? _restoreBoundsAtClose;
+
     /// <summary>
     /// Runs inside the constructor before the PowerPoint service and the timers exist, so it only
     /// sets fields, the timer display's timeline options, the menus' checks and the placement.
@@ -63,12 +65,21 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// The restore bounds are read while the window still has its handle; OnClosed saves them.
+    /// </summary>
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        _restoreBoundsAtClose = RestoreBounds;
+        base.OnClosing(e);
+    }
+
+    /// <summary>
     /// Keeps what the window does not own (the Stream Deck port) and stores the normal-state
     /// placement: the one saved before full screen, else the restore bounds.
     /// </summary>
     private void SaveAppPreferences()
     {
-        var bounds = _isFullScreen ? _preFullScreenBounds : RestoreBounds;
+        var bounds = _isFullScreen ? _preFullScreenBounds : _restoreBoundsAtClose ?? RestoreBounds;
         if (bounds.IsEmpty)
             bounds = new Rect(Left, Top, ActualWidth, ActualHeight);
         var maximized = _isFullScreen

@@ -29,7 +29,8 @@ public partial class MainWindow
     /// <summary>
     /// A client's slide position comes from the host, so local readings are ignored there. A
     /// reading that the show ended is applied only once it has lasted the grace period, so a
-    /// single missed poll does not end slide timing.
+    /// single missed poll does not end slide timing. An active reading raises the view model's
+    /// Tick (broadcast, overlay, taskbar); the end of the show is passed on here.
     /// </summary>
     private void OnPptSlideStatusChanged(object? sender, PptSlideStatus status)
     {
@@ -50,14 +51,19 @@ public partial class MainWindow
         LogPowerPointStatus(status);
         _vm.UpdatePptSlideStatus(status);
         if (status.IsSlideShowActive)
+        {
             _vm.HandlePptSectionChange(status);
+            return;
+        }
+
         BroadcastStatusIfSharing();
         UpdatePresentationOverlay();
     }
 
     /// <summary>
     /// Every observed move is numbered for the clients' navigation feedback. A move this window
-    /// asked for already showed its feedback; one made in PowerPoint shows it now.
+    /// asked for already showed its feedback; one made in PowerPoint shows it now, from the
+    /// position the view model still holds (the tracker raises this before the new status).
     /// </summary>
     private void OnPptSlideShowNavigationObserved(object? sender, PptSlideShowNavigationEventArgs e)
     {
@@ -75,7 +81,7 @@ public partial class MainWindow
         if (requestedHere)
             _lastLocalPowerPointNavigationRequestAt = DateTime.MinValue;
         else
-            TimerDisplay.BeginSlideNavigationFeedback(direction);
+            TimerDisplay.BeginObservedSlideNavigationFeedback(direction, _vm.CurrentSlideIndexInPresentation, _vm.CurrentAnimationStep);
     }
 
     private void OnPptStructureChanged(object? sender, EventArgs e) => _ = SyncPowerPointTimerFromSourceAsync(initialLoad: false);

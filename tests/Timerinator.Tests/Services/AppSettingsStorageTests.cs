@@ -35,6 +35,7 @@ public sealed class AppSettingsStorageTests : IDisposable
             SelectedOverlayScreenDeviceName = @"\\.\DISPLAY2",
             OverlaySize = "Large",
             EnableHapticFeedback = true,
+            WindowLeft = -1280, WindowTop = 40, WindowWidth = 960, WindowHeight = 640, WindowMaximized = true,
         };
 
         AppPreferenceService.Save(saved);
