@@ -705,7 +705,10 @@ namespace Timerinator.ViewModels
             BreakResumeSlideIndex = 0;
             BreakResumeSlideId = 0;
             ClearBreakDelayedResume();
-            // The run continues as Running even if the break had been paused.
+            // The run continues as Running even if the break had been paused; Pause banked the
+            // total, which then only needs a fresh anchor.
+            if (State == TimerState.Paused)
+                _totalRunStartedAt = TimerClockSecond(now);
             State = TimerState.Running;
             _currentBreakElapsedBeforeRun = TimeSpan.Zero;
             _currentBreakRunStartedAt = null;
