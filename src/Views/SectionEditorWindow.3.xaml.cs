@@ -65,7 +65,7 @@ public partial class SectionEditorWindow : Window, INotifyPropertyChanged
         TxtStartTime.Text = FormatStartTime(ParseStartTime(TxtStartTime.Text));
     }
 
-    private static string FormatHoursMinutes(int minutes) => DurationInput.FormatSeconds(Math.Max(0, minutes) * 60);
+    private static string FormatHoursMinutes(int minutes) => SectionRow.FormatDurationMinutes(minutes);
 
     /// <summary>
     /// Blank text reads as 0; seconds round up to whole minutes.

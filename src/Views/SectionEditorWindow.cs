@@ -163,7 +163,7 @@ public partial class SectionEditorWindow : Window, INotifyPropertyChanged
         DataContext = this;
         TxtPresentationName.Text = _vm.PresentationTitle;
         InitializeStartTimeInputs();
-        _presentationPath = _vm.PowerPointPath;
+        PresentationPath = _vm.PowerPointPath;
 
         // Section rows are numbered from 1 in view-model order.
         int sectionIndex = 1;
