@@ -525,7 +525,7 @@ public partial class App : Application
     /// example, 5 slides give 300, while 0 slides give 0, which is raised to 1. A blank name
     /// becomes "Section", and any type other than Demo or QA maps to Slides.
     /// </summary>
-    private static Models.PresentationSection ToPresentationSection(PptSectionInfo section)
+    internal static Models.PresentationSection ToPresentationSection(PptSectionInfo section)
     {
         return new Models.PresentationSection
         {

@@ -249,15 +249,15 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Embeds the timer in the deck and makes that deck the timer's document and PowerPoint
-    /// association. Throws when the deck cannot be written (for example while PowerPoint has it
-    /// open).
+    /// Embeds the timer in the deck (through PowerPoint when it has the deck open) and makes that
+    /// deck the timer's document and PowerPoint association. Throws when the deck cannot be written.
     /// </summary>
     private void SaveToPowerPointPath(string path)
     {
         var presentation = _vm.ToPresentation();
         presentation.PowerPointPath = path;
-        PowerPointTimerStorageService.Save(presentation, path);
+        if (!_pptService.TrySaveTimerDataToOpenPresentation(path, PowerPointTimerStorageService.ToTimerXml(presentation)))
+            PowerPointTimerStorageService.Save(presentation, path);
 
         if (!string.Equals(_vm.PowerPointPath, path, StringComparison.OrdinalIgnoreCase))
         {
@@ -465,20 +465,11 @@ public partial class MainWindow
             Name = name,
             Title = name,
             PowerPointPath = path,
-            Sections = sections.Select((section, index) => new PresentationSection
+            Sections = sections.Select((section, index) =>
             {
-                Name = string.IsNullOrWhiteSpace(section.Name) ? $"Section {index + 1}" : section.Name,
-                DurationSeconds = Math.Max(1, section.DurationSeconds ?? section.SlideCount * 60),
-                ColorHex = section.SuggestedColorHex ?? DefaultSectionColors[index % DefaultSectionColors.Length],
-                Slides = Math.Max(0, section.SlideCount),
-                PowerPointSectionFirstSlideId = section.FirstSlideId,
-                SectionType = section.SectionType switch
-                {
-                    PptSectionType.Demo => PresentationSectionType.Demo,
-                    PptSectionType.QA => PresentationSectionType.QA,
-                    _ => PresentationSectionType.Slides
-                },
-                MinimumDurationSeconds = section.MinimumDurationSeconds
+                var timerSection = App.ToPresentationSection(section);
+                timerSection.ColorHex = section.SuggestedColorHex ?? DefaultSectionColors[index % DefaultSectionColors.Length];
+                return timerSection;
             }).ToList()
         });
         _vm.ApplyNotesData(

@@ -320,7 +320,8 @@ public partial class MainWindow
             return;
         }
 
-        if (_overlayScreens.Count == 0)
+        // Read again each time the overlay comes up, so a projector attached since is found.
+        if (_overlayScreens.Count == 0 || _presentationOverlayWindow?.IsVisible != true)
             _overlayScreens = GetDisplayScreens();
         var screen = _overlayScreens.FirstOrDefault(s => s.DeviceName == _selectedOverlayScreenDeviceName)
             ?? _overlayScreens.FirstOrDefault(s => !s.IsPrimary)

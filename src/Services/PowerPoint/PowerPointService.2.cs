@@ -2,7 +2,8 @@
  * Searches every running PowerPoint instance for an open presentation whose path matches the given
  * one, and parses the timer JSON stored in its custom XML parts into a Presentation. Every COM
  * object obtained along the way is tracked in one ComScope for the whole call. Read failures set
- * errorMessage, while false with a null message means no match was found.
+ * errorMessage, while false with a null message means no match was found. Saving goes the other
+ * way: the open deck's timer parts are replaced by one new part and the deck is saved.
  */
 using System;
 using System.Text.Json;
@@ -86,5 +87,41 @@ public sealed partial class PowerPointService : IDisposable
 
         // Only reached when nothing matched, so errorMessage stays null.
         return false;
+    }
+
+    /// <summary>
+    /// Writes the timer into the deck PowerPoint has open at the path and saves the deck, as the
+    /// file itself cannot be rewritten while it is open. False when the deck is not open or
+    /// PowerPoint refuses.
+    /// </summary>
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    public bool TrySaveTimerDataToOpenPresentation(string path, string timerXml)
+    {
+        using var com = new ComScope();
+        try
+        {
+            dynamic? presentation = TryFindPresentation(path, com);
+            if (presentation == null)
+            {
+                return false;
+            }
+
+            dynamic parts = com.Track(presentation.CustomXMLParts);
+            dynamic timerParts = com.Track(parts.SelectByNamespace(PowerPointTimerStorageService.TimerNamespaceUri));
+            // Deleted from the end, so the remaining 1-based indexes stay valid.
+            for (int index = (int)timerParts.Count; index >= 1; index--)
+            {
+                com.Track(timerParts[index]).Delete();
+            }
+
+            com.Track(parts.Add(timerXml));
+            presentation.Save();
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Sync.ShareDiagnostics.WriteException("PPT timer save to the open presentation failed", ex);
+            return false;
+        }
     }
 }
