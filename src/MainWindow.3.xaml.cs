@@ -577,6 +577,7 @@ public partial class MainWindow : Window
                 return;
             }
             var svc = _sharingService!;
+            svc.SpeakerPresenceChanged += ShowSpeakerPresence;
             dlg.ShowShareResult(svc.ParticipantCode!, svc.ParticipantWebUrl!, svc.SpeakerLinks);
         };
         // Turning remote start on or off creates or ends the remote-start session on the service
@@ -608,18 +609,22 @@ public partial class MainWindow : Window
             }
         };
         dlg.StopSharingRequested += async (_, _) => await StopSharingAsync();
-        // If sharing is already running, its result is shown at once. Speaker presence updates are
-        // handled an extra time while the dialog is open, and only that extra subscription is
-        // removed after ShowDialog returns (sharing started inside the dialog keeps its own).
-        var sharingService = _sharingService;
-        if (sharingService != null)
+        // If sharing is already running, its result is shown at once. While the dialog is open, a
+        // speaker's presence change shows the speaker links again (the service replaces them).
+        if (_sharingService != null)
         {
-            sharingService.SpeakerPresenceChanged += OnSpeakerPresenceChanged;
-            dlg.ShowShareResult(sharingService.ParticipantCode ?? "", sharingService.ParticipantWebUrl ?? "", sharingService.SpeakerLinks);
+            _sharingService.SpeakerPresenceChanged += ShowSpeakerPresence;
+            dlg.ShowShareResult(_sharingService.ParticipantCode ?? "", _sharingService.ParticipantWebUrl ?? "", _sharingService.SpeakerLinks);
         }
         _ = dlg.ShowDialog();
-        if (sharingService != null)
-            sharingService.SpeakerPresenceChanged -= OnSpeakerPresenceChanged;
+        if (_sharingService != null)
+            _sharingService.SpeakerPresenceChanged -= ShowSpeakerPresence;
+
+        void ShowSpeakerPresence(object? sender, EventArgs args) => Dispatcher.Invoke(() =>
+        {
+            if (_sharingService is { } current)
+                dlg.ShowShareResult(current.ParticipantCode ?? "", current.ParticipantWebUrl ?? "", current.SpeakerLinks);
+        });
     }
 
     private void ConnectToSession_Click(object sender, RoutedEventArgs e)
