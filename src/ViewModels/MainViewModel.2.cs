@@ -4489,6 +4489,8 @@ namespace Timerinator.ViewModels
             _suppressDirty = true;
             try
             {
+            // As in LoadPresentation, a new timer clears an ended shared session.
+            IsSharedSessionEnded = false;
             _timer.Stop();
             State = TimerState.NotStarted;
 
