@@ -67,8 +67,8 @@ internal static class SingleInstanceService
             // Waits up to two seconds for the server; when no primary is listening this throws and
             // the method returns false.
             pipe.Connect(timeout: 2000);
-            using var writer = new StreamWriter(pipe) { AutoFlush = true };
             using var reader = new StreamReader(pipe);
+            using var writer = new StreamWriter(pipe) { AutoFlush = true };
             writer.WriteLine(command);
             // The wait for a reply is also capped at two seconds, so a stalled primary cannot hang
             // this process.

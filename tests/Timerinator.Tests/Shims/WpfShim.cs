@@ -1,10 +1,25 @@
 /*
  * Test-only shim of the four WPF types MainViewModel uses (DispatcherTimer, Brush, SolidColorBrush,
  * Color), with only the members it calls, so the view model's rules run on Linux. A test raises
- * the timer's Tick by hand with RaiseTick.
+ * the timer's Tick by hand with RaiseTick. SingleInstanceService's pipe server reads
+ * Application.Current.Dispatcher; here BeginInvoke runs the command at once.
  */
+namespace System.Windows
+{
+    public sealed class Application
+    {
+        public static Application Current { get; } = new();
+        public Threading.Dispatcher Dispatcher { get; } = new();
+    }
+}
+
 namespace System.Windows.Threading
 {
+    public sealed class Dispatcher
+    {
+        public void BeginInvoke(Action callback) => callback();
+    }
+
     public sealed class DispatcherTimer
     {
         public TimeSpan Interval { get; set; }
