@@ -220,6 +220,8 @@ namespace Timerinator
             }
 
             bool? result = null;
+            // The editor can choose or clear the timer's deck; a changed deck is followed below.
+            var powerPointPathBeforeEditor = _vm.PowerPointPath;
             // Remembers whether sync was running, so only a timer that this method stopped is
             // resumed afterwards.
             bool restorePowerPointSyncTimer = _powerPointSyncTimer.IsEnabled;
@@ -250,6 +252,11 @@ namespace Timerinator
                     {
                         RefreshSharedPresentationState();
                         ForceSpeakerIndicatorsRefresh();
+                    }
+
+                    if (!string.Equals(powerPointPathBeforeEditor, _vm.PowerPointPath, StringComparison.Ordinal))
+                    {
+                        OnPowerPointAssociationChanged();
                     }
                 }
             }

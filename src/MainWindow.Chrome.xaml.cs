@@ -361,6 +361,14 @@ public partial class MainWindow
                 _lastObservedTimerState = _vm.State;
                 UpdatePresentationChromeAutoHide();
                 UpdateTimerElapsedFeedback();
+                // A scheduled start opens the timer's deck on the editor's start slide.
+                if (_vm.State == TimerState.Running
+                    && _vm.ConsumePendingDelayedStartSlideIndex() is int startSlideIndex
+                    && !string.IsNullOrWhiteSpace(_vm.PowerPointPath))
+                {
+                    EnsurePowerPointIsRunningForTimer();
+                    _pptService.TryGoToSlide(startSlideIndex, _vm.PowerPointPath);
+                }
                 break;
             case nameof(MainViewModel.CurrentBreakIndex):
                 HandleBreakSlideNavigation();

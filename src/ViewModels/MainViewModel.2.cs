@@ -560,6 +560,7 @@ namespace Timerinator.ViewModels
             PauseActiveTiming();
             _timer.Stop();
             State = TimerState.Paused;
+            Tick?.Invoke(this, EventArgs.Empty);
         }
 
         public void Resume()
@@ -1232,6 +1233,9 @@ namespace Timerinator.ViewModels
                 OnPropertyChanged(nameof(IsPrimaryPresenterSignalAvailable));
                 OnPropertyChanged(nameof(IsSignalToolbarAvailable));
                 OnPropertyChanged(nameof(ShowConnectedClientToolbar));
+                OnPropertyChanged(nameof(ShowPaceAnalysisSidebar));
+                OnPropertyChanged(nameof(IsBreakRequestAvailable));
+                OnPropertyChanged(nameof(IsBreakSignalAvailable));
                 OnStatusIndicatorChanged();
             }
 

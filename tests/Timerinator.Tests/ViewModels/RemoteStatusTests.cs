@@ -51,6 +51,25 @@ public sealed class RemoteStatusTests
     }
 
     [Fact]
+    public void ClientsPacePanelFollowsTheHostStartingAndStopping()
+    {
+        var vm = Client();
+        var shown = new List<bool>();
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.ShowPaceAnalysisSidebar))
+                shown.Add(vm.ShowPaceAnalysisSidebar);
+        };
+
+        vm.ApplyRemoteStatus(HostStatus());
+        var stopped = HostStatus();
+        stopped.TimerState = nameof(TimerState.Stopped);
+        vm.ApplyRemoteStatus(stopped);
+
+        Assert.Equal([true, false], shown);
+    }
+
+    [Fact]
     public void ListsThatDoNotFitTheLocalPlanAndAnUnknownSectionAreIgnored()
     {
         var vm = Client();

@@ -38,6 +38,19 @@ public sealed class RunTests
     }
 
     [Fact]
+    public void PausingTicksOnceWithTheStateAlreadyPaused()
+    {
+        var vm = ThreeSections();
+        vm.StartCommand.Execute(null);
+        var statesAtTick = new List<TimerState>();
+        vm.Tick += (_, _) => statesAtTick.Add(vm.State);
+
+        vm.PauseCommand.Execute(null);
+
+        Assert.Equal([TimerState.Paused], statesAtTick);
+    }
+
+    [Fact]
     public void StartOffsetCountsAsTimeAlreadyUsed()
     {
         var vm = ThreeSections();
