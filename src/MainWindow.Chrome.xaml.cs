@@ -1,5 +1,5 @@
 /*
- * The main window's own settings and frame: preferences and window placement kept across runs,
+ * The main window's own settings and frame: preferences kept across runs,
  * the screens (for placement, full screen and the overlay), the recent-files and overlay menus,
  * the presentation chrome that fades out while the timer runs and the mouse is away, the reaction
  * to view-model changes, the menu and caption handlers that open dialogs or close the window, and
@@ -23,11 +23,9 @@ namespace Timerinator;
 
 public partial class MainWindow
 {
-    private Rect? _restoreBoundsAtClose;
-
     /// <summary>
     /// Runs inside the constructor before the PowerPoint service and the timers exist, so it only
-    /// sets fields, the timer display's timeline options, the menus' checks and the placement.
+    /// sets fields, the timer display's timeline options and the menus' checks.
     /// </summary>
     private void LoadAppPreferences()
     {
@@ -49,43 +47,13 @@ public partial class MainWindow
         TimerDisplay.ShowTimelineCalloutIndicators = _showTimelineCalloutIndicators;
         TimerDisplay.ShowTimelineBreakIndicators = _showTimelineBreakIndicators;
         UpdateOverlayMenuChecks();
-
-        if (preferences is { WindowLeft: { } left, WindowTop: { } top, WindowWidth: > 0, WindowHeight: > 0 })
-        {
-            var bounds = EnsureWindowPlacementInView(new Rect(left, top, preferences.WindowWidth.Value, preferences.WindowHeight.Value));
-            WindowStartupLocation = WindowStartupLocation.Manual;
-            Left = bounds.Left;
-            Top = bounds.Top;
-            Width = bounds.Width;
-            Height = bounds.Height;
-        }
-
-        if (preferences.WindowMaximized)
-            WindowState = WindowState.Maximized;
     }
 
     /// <summary>
-    /// The restore bounds are read while the window still has its handle; OnClosed saves them.
-    /// </summary>
-    protected override void OnClosing(CancelEventArgs e)
-    {
-        _restoreBoundsAtClose = RestoreBounds;
-        base.OnClosing(e);
-    }
-
-    /// <summary>
-    /// Keeps what the window does not own (the Stream Deck port) and stores the normal-state
-    /// placement: the one saved before full screen, else the restore bounds.
+    /// Keeps what the window does not own (the Stream Deck port).
     /// </summary>
     private void SaveAppPreferences()
     {
-        var bounds = _isFullScreen ? _preFullScreenBounds : _restoreBoundsAtClose ?? RestoreBounds;
-        if (bounds.IsEmpty)
-            bounds = new Rect(Left, Top, ActualWidth, ActualHeight);
-        var maximized = _isFullScreen
-            ? _preFullScreenState == WindowState.Maximized
-            : WindowState == WindowState.Maximized;
-
         AppPreferenceService.Save(AppPreferenceService.Load() with
         {
             ShowSpeakerOverlay = _showSpeakerOverlay,
@@ -99,11 +67,6 @@ public partial class MainWindow
             SelectedOverlayScreenDeviceName = _selectedOverlayScreenDeviceName,
             OverlaySize = _overlaySize,
             EnableHapticFeedback = _hapticFeedback.IsEnabled,
-            WindowLeft = bounds.Left,
-            WindowTop = bounds.Top,
-            WindowWidth = bounds.Width,
-            WindowHeight = bounds.Height,
-            WindowMaximized = maximized,
         });
     }
 

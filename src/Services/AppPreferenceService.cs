@@ -1,5 +1,5 @@
 /*
- * Keeps the app's own settings (window, overlay and timeline options, haptics, the Stream Deck API
+ * Keeps the app's own settings (overlay and timeline options, haptics, the Stream Deck API
  * port) in preferences.json beside recent.txt in the user's application data folder. A missing or
  * unreadable file loads the defaults; a field the file lacks keeps its default.
  */
@@ -23,12 +23,6 @@ public sealed record AppPreferences
     public string SelectedOverlayScreenDeviceName { get; init; } = "";
     public string OverlaySize { get; init; } = "Small";
     public bool EnableHapticFeedback { get; init; }
-    /// <summary>The main window's normal-state placement; null until the window first closes.</summary>
-    public double? WindowLeft { get; init; }
-    public double? WindowTop { get; init; }
-    public double? WindowWidth { get; init; }
-    public double? WindowHeight { get; init; }
-    public bool WindowMaximized { get; init; }
 }
 
 public static class AppPreferenceService

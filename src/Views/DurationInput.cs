@@ -6,7 +6,6 @@
  * reads back to the same value.
  */
 using System.Globalization;
-using System.Text.RegularExpressions;
 
 namespace Timerinator.Views;
 
@@ -50,8 +49,6 @@ internal static class DurationInput
             .Replace("second", "s", StringComparison.OrdinalIgnoreCase)
             .Replace("secs", "s", StringComparison.OrdinalIgnoreCase)
             .Replace("sec", "s", StringComparison.OrdinalIgnoreCase);
-        // A unit typed apart from its number joins it, so "90 min" reads as "90m".
-        text = Regex.Replace(text, @"(?<=\d)\s+(?=[hms]\b)", "", RegexOptions.IgnoreCase);
 
         // The first field is always hours, so "1:30" gives 5400 and "0:01:30" gives 90; minutes
         // and seconds must be 0–59, and other field counts fail.
@@ -83,8 +80,8 @@ internal static class DurationInput
             return true;
         }
 
-        // Each space-separated token must be a number followed by one unit letter; "1.5h 20s"
-        // gives 5400 + 20 = 5420, and "0.5s" rounds away from zero to 1.
+        // Each space-separated token must be a number followed at once by one unit letter; "1.5h
+        // 20s" gives 5400 + 20 = 5420, and "0.5s" rounds away from zero to 1.
         if (text.Contains('h', StringComparison.OrdinalIgnoreCase)
             || text.Contains('m', StringComparison.OrdinalIgnoreCase)
             || text.Contains('s', StringComparison.OrdinalIgnoreCase))

@@ -11,7 +11,7 @@ public sealed class NotesDirectivesTests
         {
             new PptSlideNotes(256, false, "Welcome everyone.\r[speaker: Ana]\r[max: 90s]", 0),
             new PptSlideNotes(257, true, "[speaker: Bo]\r[callout: Spare slide]\r[max: 5m]", 2),
-            new PptSlideNotes(258, false, "[callout: Show the demo] [MAX: 2 min]", 3),
+            new PptSlideNotes(258, false, "[callout: Show the demo] [MAX: 2min]", 3),
             new PptSlideNotes(259, false, "Hand over. [Speaker:Bo]", 0),
         });
 

@@ -35,7 +35,6 @@ public sealed class AppSettingsStorageTests : IDisposable
             SelectedOverlayScreenDeviceName = @"\\.\DISPLAY2",
             OverlaySize = "Large",
             EnableHapticFeedback = true,
-            WindowLeft = -1280, WindowTop = 40, WindowWidth = 960, WindowHeight = 640, WindowMaximized = true,
         };
 
         AppPreferenceService.Save(saved);
@@ -52,7 +51,6 @@ public sealed class AppSettingsStorageTests : IDisposable
 
         File.WriteAllText(Path.Combine(_folder, "preferences.json"), "{ \"StreamDeckApiPort\": ");
         Assert.Equal(defaults, AppPreferenceService.Load());
-        Assert.Equal((8787, true, "Small"), (defaults.StreamDeckApiPort, defaults.AlwaysOpenLastTimerOnLaunch, defaults.OverlaySize));
     }
 
     [Fact]

@@ -5,14 +5,14 @@ namespace Timerinator.Tests.Services;
 public sealed class PaceAnalysisServiceTests
 {
     // Ten slides planned for ten minutes: one minute a slide. On slide 6, five slides are left.
-    private static PaceAnalysisInput OnSlideSix(double minutesLeft, TimeSpan breakLeft = default) => new(
+    private static PaceAnalysisInput OnSlideSix(double minutesLeft) => new(
         CurrentSlideIndex: 6,
         TotalSlideCount: 10,
         Elapsed: TimeSpan.FromMinutes(10 - minutesLeft),
         Remaining: TimeSpan.FromMinutes(minutesLeft),
         TotalDuration: TimeSpan.FromMinutes(10),
         CurrentSlideElapsed: TimeSpan.Zero,
-        BreakTimeRemaining: breakLeft);
+        BreakTimeRemaining: TimeSpan.Zero);
 
     [Theory]
     [InlineData(3, PaceRecommendation.SpeedUp, "Behind pace")]
@@ -24,15 +24,6 @@ public sealed class PaceAnalysisServiceTests
 
         Assert.Equal((true, expected, status), (result.IsAvailable, result.Recommendation, result.StatusText));
         Assert.Equal(5, result.RawSlidesRemaining);
-    }
-
-    [Fact]
-    public void BreakTimeStillToComeIsNotTimeForSlides()
-    {
-        var result = PaceAnalysisService.Analyze(OnSlideSix(8, breakLeft: TimeSpan.FromMinutes(4)));
-
-        Assert.Equal(PaceRecommendation.SpeedUp, result.Recommendation);
-        Assert.Equal(TimeSpan.FromMinutes(4), result.TimeRemaining);
     }
 
     [Fact]

@@ -7,8 +7,8 @@ public sealed class DurationInputTests
     [Theory]
     [InlineData("1:30", 5400, "01:30")]
     [InlineData("0:01:30", 90, "00:01:30")]
-    [InlineData("90 min", 5400, "01:30")]
-    [InlineData("1 hour 20 seconds", 3620, "01:00:20")]
+    [InlineData("90min", 5400, "01:30")]
+    [InlineData("1h 20s", 3620, "01:00:20")]
     [InlineData("45", 2700, "00:45")]
     public void TypedDurationIsReadAndWrittenBack(string text, int seconds, string written)
     {
@@ -24,6 +24,7 @@ public sealed class DurationInputTests
     [InlineData("1:2:3:4")]
     [InlineData("ten")]
     [InlineData("-5")]
+    [InlineData("90 min")]
     public void MalformedDurationIsRejected(string text)
     {
         Assert.False(DurationInput.TryParseSeconds(text, out var parsed));
