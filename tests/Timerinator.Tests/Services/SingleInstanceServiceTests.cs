@@ -5,15 +5,14 @@ namespace Timerinator.Tests.Services;
 public sealed class SingleInstanceServiceTests
 {
     [Fact]
-    public void ASecondLaunchHandsItsCommandToTheRunningCopyAndHearsOk()
+    public async Task ASecondLaunchHandsItsCommandToTheRunningCopyAndHearsOk()
     {
         var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         SingleInstanceService.StartPipeServer(command => received.TrySetResult(command));
         try
         {
             Assert.True(SingleInstanceService.SendCommand("--start"));
-            Assert.True(received.Task.Wait(TimeSpan.FromSeconds(5)));
-            Assert.Equal("--start", received.Task.Result);
+            Assert.Equal("--start", await received.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         }
         finally
         {
