@@ -2862,6 +2862,7 @@ namespace Timerinator.ViewModels
                 OnPropertyChanged(nameof(CanEndBreak));
                 OnPropertyChanged(nameof(CanScheduleBreakResume));
                 OnPropertyChanged(nameof(IsBreakRequestAvailable));
+                OnPropertyChanged(nameof(IsBreakSignalAvailable));
                 OnStatusIndicatorChanged();
                 RaiseCommandCanExecuteChanged();
             }

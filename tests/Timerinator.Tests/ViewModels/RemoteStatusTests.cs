@@ -14,6 +14,17 @@ public sealed class RemoteStatusTests
         return vm;
     }
 
+    private static MainViewModel ClientWithABreak()
+    {
+        var vm = Load(new Presentation
+        {
+            Sections = [Section("Intro", 5, 5), Section("Body", 10, 10), Section("End", 5, 5)],
+            Breaks = [new PresentationBreak { Name = "Coffee", DurationMinutes = 10 }],
+        });
+        vm.IsConnectedAsClient = true;
+        return vm;
+    }
+
     private static PresentationStatusMessage HostStatus() => new()
     {
         TimerState = nameof(TimerState.Running),
@@ -101,12 +112,7 @@ public sealed class RemoteStatusTests
     [Fact]
     public void HostsBreakIsShownAndPlacedAtTheHostsSlideWhenNoPlaceIsSent()
     {
-        var vm = Load(new Presentation
-        {
-            Sections = [Section("Intro", 5, 5), Section("Body", 10, 10), Section("End", 5, 5)],
-            Breaks = [new PresentationBreak { Name = "Coffee", DurationMinutes = 10 }],
-        });
-        vm.IsConnectedAsClient = true;
+        var vm = ClientWithABreak();
         var status = HostStatus();
         status.CurrentBreakIndex = 0;
         status.BreakElapsedSeconds = [120];
@@ -118,6 +124,25 @@ public sealed class RemoteStatusTests
         Assert.Equal(TimeSpan.FromMinutes(8), vm.BreakRemaining);
         // Slide 8 is the third of ten slides in the 10 min section after the 5 min one.
         Assert.Equal(300 + 600 * 2 / 10, Assert.Single(vm.BreakCallouts).TimelineOffsetSeconds);
+    }
+
+    [Fact]
+    public void ClientsBreakRequestButtonHidesWhenTheRunningHostEntersABreak()
+    {
+        var vm = ClientWithABreak();
+        vm.ApplyRemoteStatus(HostStatus());
+        var shown = new List<bool>();
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.IsBreakSignalAvailable))
+                shown.Add(vm.IsBreakSignalAvailable);
+        };
+        var status = HostStatus();
+        status.CurrentBreakIndex = 0;
+
+        vm.ApplyRemoteStatus(status);
+
+        Assert.False(Assert.Single(shown));
     }
 
     [Fact]
