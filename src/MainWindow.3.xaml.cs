@@ -225,9 +225,10 @@ public partial class MainWindow : Window
         if (TimeOnly.TryParseExact(text.Trim(), formats, CultureInfo.InvariantCulture,
                 DateTimeStyles.AllowWhiteSpaces, out var time))
         {
-            // The date is always today, so a time that has already passed becomes a moment earlier
-            // today, not tomorrow.
-            return DateTime.Today + time.ToTimeSpan();
+            // The date is today, so a time that has already passed becomes a moment earlier today;
+            // a time more than 12 hours before the default (one past midnight) is tomorrow.
+            var start = DateTime.Today + time.ToTimeSpan();
+            return start < fallback.AddHours(-12) ? start.AddDays(1) : start;
         }
 
         // Empty or unmatched text returns the caller's fallback unchanged.

@@ -129,11 +129,11 @@ public partial class TimerDisplay : System.Windows.FrameworkElement
 
         double barWidth = barRect.Width;
         int sectionCount = vm.Sections.Count;
-        // Negative durations count as zero in the total, and the total is at least 1, so the
-        // division below is always defined.
+        // Each section counts as at least 1 second in the total, as it does for its width below,
+        // so the widths add up to the bar, and the division is always defined.
         double totalSectionSeconds = Math.Max(
             1,
-            vm.Sections.Sum(static section => Math.Max(0, section.AllocatedDuration.TotalSeconds)));
+            vm.Sections.Sum(static section => Math.Max(1, section.AllocatedDuration.TotalSeconds)));
         var blocks = new List<TimelineSectionBlock>(sectionCount);
         double x = barRect.X;
         double sectionStart = 0;

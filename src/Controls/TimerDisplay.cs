@@ -383,12 +383,13 @@ public partial class TimerDisplay : FrameworkElement
         {
             // The snapshot is rebuilt from the live model, the previous snapshot is cleared and
             // the switch time is set to its full duration, so the next render shows the current
-            // speaker with no cross-fade. Unlike the attach path, _speakerPanelT is left as it is
-            // here; only the expanded flag changes.
+            // speaker with no cross-fade. As in the attach path, _speakerPanelT is snapped to the
+            // expanded flag, so the panel doesn't slide.
             _lastSpeakerPanelSnapshot = CreateSpeakerPanelSnapshot(vm);
             _previousSpeakerPanelSnapshot = null;
             _speakerPanelSwitchElapsedMs = SpeakerPanelAnimDurationMs;
             _speakerPanelExpanded = vm.CurrentSpeaker != null;
+            _speakerPanelT = _speakerPanelExpanded ? 1.0 : 0.0;
         }
 
         // The repaint is requested even when no view model is attached and even while rendering is

@@ -153,14 +153,21 @@ public sealed class StreamDeckCommandService(
 
 	/// <summary>
 	/// The dispatch uses CancellationToken.None because the refresh is shared. A single caller's
-	/// cancellation only ends that caller's wait.
+	/// cancellation only ends that caller's wait. The status is cached on the UI thread, in order
+	/// with the commands' own caching, so an older read never replaces a newer one.
 	/// </summary>
 	private async Task<TimerinatorStatusDto> RefreshStatusAsync()
 	{
 		TimerinatorStatusDto status = await dispatcher
-			.InvokeAsync(control.GetStatus, CancellationToken.None)
+			.InvokeAsync(
+				() =>
+				{
+					TimerinatorStatusDto current = control.GetStatus();
+					CacheStatus(current);
+					return current;
+				},
+				CancellationToken.None)
 			.ConfigureAwait(false);
-		CacheStatus(status);
 		return status;
 	}
 

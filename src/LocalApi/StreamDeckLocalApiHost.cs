@@ -68,8 +68,17 @@ public sealed class StreamDeckLocalApiHost : IAsyncDisposable
         var app = builder.Build();
         MapEndpoints(app);
 
-        // Endpoints must be mapped before the app starts, which is why MapEndpoints runs first.
-        await app.StartAsync(cancellationToken).ConfigureAwait(false);
+        // Endpoints must be mapped before the app starts, which is why MapEndpoints runs first. An
+        // app that fails to start is disposed, so a later start builds a fresh one.
+        try
+        {
+            await app.StartAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            await app.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
         _app = app;
         ShareDiagnostics.Write($"Stream Deck local API listening on http://127.0.0.1:{normalizedPort}.");
     }

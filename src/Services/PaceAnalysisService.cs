@@ -108,7 +108,7 @@ public static class PaceAnalysisService
                 "On pace",
                 rawSlidesRemaining,
                 0,
-                input.Remaining,
+                TimeSpan.FromSeconds(Math.Max(0, input.Remaining.TotalSeconds - Math.Max(0, input.BreakTimeRemaining.TotalSeconds))),
                 TimeSpan.Zero,
                 TimeSpan.Zero,
                 50,
@@ -119,9 +119,9 @@ public static class PaceAnalysisService
         var activeBreakSeconds = Math.Max(0, input.BreakTimeRemaining.TotalSeconds);
         // Break time is reserved, so only the rest is available for slides.
         var pacingTime = TimeSpan.FromSeconds(Math.Max(0, input.Remaining.TotalSeconds - activeBreakSeconds));
-        // When remaining minimums exceed the available time, the minimums set the pace instead,
-        // which pushes the ratio up and signals speed-up.
-        var paceNeededTime = TimeSpan.FromSeconds(Math.Max(pacingTime.TotalSeconds, remainingMinimumSeconds));
+        // When remaining minimums exceed the available time, the overrun comes off the time left
+        // for the slides, which pushes the ratio up and signals speed-up.
+        var paceNeededTime = TimeSpan.FromSeconds(Math.Max(0, pacingTime.TotalSeconds - Math.Max(0, remainingMinimumSeconds - pacingTime.TotalSeconds)));
         var paceNeeded = TimeSpan.FromSeconds(paceNeededTime.TotalSeconds / remainingEffectiveSlides);
         var plannedPace = TimeSpan.FromSeconds(input.TotalDuration.TotalSeconds / totalEffectiveSlides);
         // A ratio above 1 means less time per slide is left than planned: planned 60 s against 45

@@ -70,12 +70,15 @@ public static class SlideNavigationVisualState
         }
 
         // Back removes one step while any remain, so step 2 of 3 gives the slide plus 0.25, and
-        // step 1 lands on the whole slide.
+        // step 1 lands on the whole slide. The section's last slide draws no steps, so it stays
+        // whole.
         if (currentAnimationStep > 0)
         {
             var currentStepCount = GetAnimationStepCount(slideAnimationStepCounts, slideStep);
             if (currentStepCount > 0)
-                return slideIndex + (currentAnimationStep - 1) / (double)(currentStepCount + 1);
+                return slideIndex < slideCountInSection
+                    ? slideIndex + (currentAnimationStep - 1) / (double)(currentStepCount + 1)
+                    : slideIndex;
         }
 
         if (slideIndex <= 1)

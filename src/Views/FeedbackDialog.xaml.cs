@@ -254,10 +254,10 @@ public partial class FeedbackDialog : Window
         }
         finally
         {
-            // FeedbackBox.IsEnabled acts as the success flag: it stays false only after a
-            // successful send, and the finally block then skips SetBusy(false) so the inputs
-            // aren't enabled again; on failure or an exception the controls are restored.
-            if (FeedbackBox.IsEnabled)
+            // CancelButton.IsEnabled acts as the success flag: only a successful send enables it
+            // again, and the finally block then skips SetBusy(false) so the inputs aren't enabled
+            // again; on failure or an exception the controls are restored.
+            if (!CancelButton.IsEnabled)
             {
                 SetBusy(false);
             }

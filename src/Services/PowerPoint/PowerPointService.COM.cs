@@ -158,9 +158,10 @@ public sealed partial class PowerPointService
                     finally
                     {
                         // Runs for every entry, including after continue, so each fetched object
-                        // is released before the next moniker; it is still null when the entry was
-                        // skipped before fetching.
+                        // and its moniker are released before the next moniker; the object is
+                        // still null when the entry was skipped before fetching.
                         ReleaseComObject(runningObject);
+                        ReleaseComObject(monikers[0]);
                     }
                 }
             }

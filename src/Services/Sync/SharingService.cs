@@ -97,9 +97,8 @@ public sealed class SharingService : IAsyncDisposable
         }
 
         Exception? lastException = null;
-        // The exception filter only catches failures of non-final candidates; the last candidate's
-        // exception escapes the loop unwrapped, unlike the remote-start methods, which wrap
-        // theirs.
+        // The last candidate's exception is rethrown unwrapped once its connection is torn down,
+        // unlike the remote-start methods, which wrap theirs.
         for (var index = 0; index < _serviceBaseUrls.Count; index++)
         {
             var serviceBaseUrl = _serviceBaseUrls[index];
@@ -108,13 +107,17 @@ public sealed class SharingService : IAsyncDisposable
                 await StartCoreAsync(serviceBaseUrl, activation).ConfigureAwait(false);
                 return;
             }
-            catch (Exception exception) when (index < _serviceBaseUrls.Count - 1)
+            catch (Exception exception)
             {
                 lastException = exception;
-                ShareDiagnostics.WriteException($"Sharing start failed for {serviceBaseUrl}; trying {_serviceBaseUrls[index + 1]}", exception);
-                // Resets _connection and the session fields before the next candidate; if
-                // activation failed before a connection was built, StopAsync returns at once.
+                if (index < _serviceBaseUrls.Count - 1)
+                    ShareDiagnostics.WriteException($"Sharing start failed for {serviceBaseUrl}; trying {_serviceBaseUrls[index + 1]}", exception);
+                // Resets _connection and the session fields before the next candidate or the
+                // rethrow; if activation failed before a connection was built, StopAsync returns
+                // at once.
                 await StopAsync().ConfigureAwait(false);
+                if (index == _serviceBaseUrls.Count - 1)
+                    throw;
             }
         }
 

@@ -9,11 +9,11 @@ namespace Timerinator.Tests.Controls;
 /// </summary>
 public sealed class SlideNavigationVisualStateTests
 {
-    // A four-slide section starting at slide 11 of the deck: slide 12 has one animation step and
-    // slide 13 has two.
+    // A four-slide section starting at slide 11 of the deck: slide 12 has one animation step, and
+    // slides 13 and 14 have two.
     private const int SectionStart = 11;
     private const int SlideCount = 4;
-    private static readonly Dictionary<int, int> Steps = new() { [12] = 1, [13] = 2 };
+    private static readonly Dictionary<int, int> Steps = new() { [12] = 1, [13] = 2, [14] = 2 };
 
     private static double Visual(int slideInSection, int step) =>
         SlideNavigationVisualState.GetSlideVisualIndex(slideInSection, SectionStart + slideInSection - 1, step, SlideCount, Steps);
@@ -26,6 +26,7 @@ public sealed class SlideNavigationVisualStateTests
     [InlineData(3, 2, -1, 3, 1)] // back one step within the slide
     [InlineData(3, 0, -1, 2, 1)] // back off a slide onto the previous slide's last step
     [InlineData(1, 0, -1, 1, 0)] // the first slide stays put
+    [InlineData(4, 2, -1, 4, 1)] // the last slide's steps aren't drawn: back a step stays on it
     public void ExpectedStepLandsWhereTheConfirmedSlideIsDrawn(int slide, int step, int direction, int landedSlide, int landedStep)
     {
         var expected = SlideNavigationVisualState.GetExpectedNavigationVisualIndex(

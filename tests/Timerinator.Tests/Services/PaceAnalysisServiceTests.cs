@@ -27,6 +27,17 @@ public sealed class PaceAnalysisServiceTests
     }
 
     [Fact]
+    public void MinimumsBeyondTheTimeLeftCallForSpeedingUp()
+    {
+        // Five minutes for five slides is on pace, but slide 6 alone asks for eight.
+        var minimums = new Dictionary<int, double> { [6] = 480 };
+
+        var result = PaceAnalysisService.Analyze(OnSlideSix(5) with { SlideMinimumSeconds = minimums });
+
+        Assert.Equal(PaceRecommendation.SpeedUp, result.Recommendation);
+    }
+
+    [Fact]
     public void WithoutASlidePositionThereIsNoVerdict()
     {
         var result = PaceAnalysisService.Analyze(OnSlideSix(5) with { CurrentSlideIndex = 0 });
