@@ -37,20 +37,20 @@ public sealed partial class PowerPointService : IDisposable
                 // No sections — treat the whole presentation as one section.
                 dynamic slides = scope.Track(presentation.Slides);
                 int slideCount = (int)slides.Count;
-                int vc = CountVisibleSlides(presentation, 1, slideCount);
-                if (vc > 0)
+                int visibleCount = CountVisibleSlides(presentation, 1, slideCount);
+                if (visibleCount > 0)
                 {
                     progress?.Report("Reading section \"All Slides\" (1/1)…");
-                    var props = TryReadSectionMetadata(presentation, 1, slideCount);
+                    var metadata = TryReadSectionMetadata(presentation, 1, slideCount);
                     sections.Add(new PptSectionInfo(
                         Name: DefaultSectionName,
                         FirstSlideIndexInPresentation: 1,
-                        SlideCount: vc,
+                        SlideCount: visibleCount,
                         FirstSlideId: TryGetSlideId(presentation, 1),
-                        SuggestedColorHex: props.SectionColorHex ?? (includeSuggestedColors ? TryGetRepresentativeSectionColorHex(presentation, 1, slideCount) : null),
-                        SectionType: props.SectionType,
-                        DurationSeconds: props.DurationSeconds,
-                        MinimumDurationSeconds: props.MinimumDurationSeconds));
+                        SuggestedColorHex: metadata.SectionColorHex ?? (includeSuggestedColors ? TryGetRepresentativeSectionColorHex(presentation, 1, slideCount) : null),
+                        SectionType: metadata.SectionType,
+                        DurationSeconds: metadata.DurationSeconds,
+                        MinimumDurationSeconds: metadata.MinimumDurationSeconds));
                 }
                 return sections;
             }
@@ -63,20 +63,19 @@ public sealed partial class PowerPointService : IDisposable
                 progress?.Report($"Reading section \"{name}\" ({i}/{count})…");
 
                 int first = (int)properties.FirstSlide(i);
-                // Holds the section's slide count from SlidesCount, not a slide index.
-                int last = (int)properties.SlidesCount(i);
-                int vc = CountVisibleSlides(presentation, first, last);
+                int slideCount = (int)properties.SlidesCount(i);
+                int visibleCount = CountVisibleSlides(presentation, first, slideCount);
 
-                var props = TryReadSectionMetadata(presentation, first, last);
+                var metadata = TryReadSectionMetadata(presentation, first, slideCount);
                 sections.Add(new PptSectionInfo(
                     Name: name,
                     FirstSlideIndexInPresentation: first,
-                    SlideCount: vc,
+                    SlideCount: visibleCount,
                     FirstSlideId: TryGetSlideId(presentation, first),
-                    SuggestedColorHex: props.SectionColorHex ?? (includeSuggestedColors ? TryGetRepresentativeSectionColorHex(presentation, first, last) : null),
-                    SectionType: props.SectionType,
-                    DurationSeconds: props.DurationSeconds,
-                    MinimumDurationSeconds: props.MinimumDurationSeconds));
+                    SuggestedColorHex: metadata.SectionColorHex ?? (includeSuggestedColors ? TryGetRepresentativeSectionColorHex(presentation, first, slideCount) : null),
+                    SectionType: metadata.SectionType,
+                    DurationSeconds: metadata.DurationSeconds,
+                    MinimumDurationSeconds: metadata.MinimumDurationSeconds));
             }
         }
         catch

@@ -245,21 +245,21 @@ public sealed partial class PowerPointService : IDisposable
     {
         // Declared outside the try so the finally block can release whichever COM objects were
         // obtained before a failure.
-        dynamic? presentation = null;
+        dynamic? slideShowWindow = null;
         dynamic? view = null;
         dynamic? slideShowPresentation = null;
         dynamic? sectionProperties = null;
 
         try
         {
-            presentation = TryFindSlideShowWindow(trackingPresentationPath, false);
-            if (presentation == null)
+            slideShowWindow = TryFindSlideShowWindow(trackingPresentationPath, false);
+            if (slideShowWindow == null)
             {
                 return null;
             }
 
-            view = presentation.View;
-            slideShowPresentation = presentation.Presentation;
+            view = slideShowWindow.View;
+            slideShowPresentation = slideShowWindow.Presentation;
             sectionProperties = slideShowPresentation.SectionProperties;
 
             int slideCount = (int)slideShowPresentation.Slides.Count;
@@ -357,7 +357,7 @@ public sealed partial class PowerPointService : IDisposable
             ReleaseComObject(sectionProperties);
             ReleaseComObject(slideShowPresentation);
             ReleaseComObject(view);
-            ReleaseComObject(presentation);
+            ReleaseComObject(slideShowWindow);
         }
     }
 }
