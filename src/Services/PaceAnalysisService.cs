@@ -39,7 +39,7 @@ public static class PaceAnalysisService
     /// <summary>
     /// Used only as the weight multiplier for transition slides in EffectiveWeight.
     /// </summary>
-    private const double OnPaceTolerance = 0.15;
+    private const double TransitionWeightMultiplier = 0.15;
 
     public static PaceAnalysisResult Analyze(PaceAnalysisInput input)
     {
@@ -205,7 +205,7 @@ public static class PaceAnalysisService
         var kindMultiplier = hint.Kind switch
         {
             PaceSlideKind.Build => 0.4,
-            PaceSlideKind.Transition => OnPaceTolerance,
+            PaceSlideKind.Transition => TransitionWeightMultiplier,
             _ => 1.0
         };
 
