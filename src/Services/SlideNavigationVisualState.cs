@@ -55,14 +55,14 @@ public static class SlideNavigationVisualState
             return 0;
 
         var slideIndex = Math.Clamp(currentSlideIndexInSection, 1, slideCountInSection);
-        var slideStep = Math.Max(1, currentSlideIndexInPresentation);
+        var slideIndexInPresentation = Math.Max(1, currentSlideIndexInPresentation);
 
         // Forward adds one step within the slide, so slide 2 of 4 with 3 steps at step 1 predicts
         // 2.5. Once the steps run out, or on the section's last slide, it moves to the next whole
         // slide, capped at the section count.
         if (direction > 0)
         {
-            var slideStepCount = GetAnimationStepCount(slideAnimationStepCounts, slideStep);
+            var slideStepCount = GetAnimationStepCount(slideAnimationStepCounts, slideIndexInPresentation);
             if (slideIndex < slideCountInSection && currentAnimationStep < slideStepCount)
                 return slideIndex + (currentAnimationStep + 1) / (double)(slideStepCount + 1);
 
@@ -74,7 +74,7 @@ public static class SlideNavigationVisualState
         // whole.
         if (currentAnimationStep > 0)
         {
-            var currentStepCount = GetAnimationStepCount(slideAnimationStepCounts, slideStep);
+            var currentStepCount = GetAnimationStepCount(slideAnimationStepCounts, slideIndexInPresentation);
             if (currentStepCount > 0)
                 return slideIndex < slideCountInSection
                     ? slideIndex + (currentAnimationStep - 1) / (double)(currentStepCount + 1)
@@ -88,8 +88,8 @@ public static class SlideNavigationVisualState
         // just before it in presentation order. With 2 steps on slide 2, going back from slide 3
         // gives about 2.667.
         var previousSlideIndex = slideIndex - 1;
-        var previousSlideStep = Math.Max(1, slideStep - 1);
-        var previousStepCount = GetAnimationStepCount(slideAnimationStepCounts, previousSlideStep);
+        var previousSlideIndexInPresentation = Math.Max(1, slideIndexInPresentation - 1);
+        var previousStepCount = GetAnimationStepCount(slideAnimationStepCounts, previousSlideIndexInPresentation);
         return previousStepCount <= 0
             ? previousSlideIndex
             : previousSlideIndex + previousStepCount / (double)(previousStepCount + 1);
@@ -115,8 +115,8 @@ public static class SlideNavigationVisualState
 
             if (slideIndex < slideCountInSection)
             {
-                var slideStepInPresentation = sectionStartSlideIndexInPresentation + slideIndex - 1;
-                var stepCount = GetAnimationStepCount(slideAnimationStepCounts, slideStepInPresentation);
+                var slideIndexInPresentation = sectionStartSlideIndexInPresentation + slideIndex - 1;
+                var stepCount = GetAnimationStepCount(slideAnimationStepCounts, slideIndexInPresentation);
                 for (var step = 1; step <= stepCount; step++)
                     milestones.Add(slideIndex + step / (double)(stepCount + 1));
             }
