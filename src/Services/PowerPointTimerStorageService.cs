@@ -38,7 +38,7 @@ public static class PowerPointTimerStorageService
     /// </summary>
     public const string TimerNamespaceUri = "https://timerinator.app/powerpoint-timer/2026";
 
-    private static readonly XNamespace TimerNamespace = "https://timerinator.app/powerpoint-timer/2026";
+    private static readonly XNamespace TimerNamespace = TimerNamespaceUri;
     /// <summary>
     /// Parts written by this class use the generic XML content type, so the root element must also
     /// be checked before such a part counts as timer data.

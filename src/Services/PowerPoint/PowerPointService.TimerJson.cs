@@ -30,7 +30,7 @@ public sealed partial class PowerPointService : IDisposable
 
         try
         {
-            dynamic namedTimerParts = parts.SelectByNamespace("https://timerinator.app/powerpoint-timer/2026");
+            dynamic namedTimerParts = parts.SelectByNamespace(PowerPointTimerStorageService.TimerNamespaceUri);
             int namedTimerPartCount = (int)namedTimerParts.Count;
             for (int i = 1; i <= namedTimerPartCount; i++)
             {
@@ -124,7 +124,7 @@ public sealed partial class PowerPointService : IDisposable
         try
         {
             var document = XDocument.Parse(xml);
-            XNamespace ns = "https://timerinator.app/powerpoint-timer/2026";
+            XNamespace ns = PowerPointTimerStorageService.TimerNamespaceUri;
             // A document that fails to parse returns false through the catch, just like one with a
             // different root.
             if (document.Root?.Name != ns + "timer")
