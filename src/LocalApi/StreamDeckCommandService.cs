@@ -158,7 +158,7 @@ public sealed class StreamDeckCommandService(
 	/// </summary>
 	private async Task<TimerinatorStatusDto> RefreshStatusAsync()
 	{
-		TimerinatorStatusDto status = await dispatcher
+		return await dispatcher
 			.InvokeAsync(
 				() =>
 				{
@@ -168,7 +168,6 @@ public sealed class StreamDeckCommandService(
 				},
 				CancellationToken.None)
 			.ConfigureAwait(false);
-		return status;
 	}
 
 	private void CacheStatus(TimerinatorStatusDto status)
