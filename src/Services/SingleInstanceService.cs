@@ -165,7 +165,7 @@ internal static class SingleInstanceService
         ArgumentNullException.ThrowIfNull(dispatchCommand);
 
         // Acknowledge the secondary instance before WPF processes the file/URI. Doing real work first
-        // (for example, opening PowerPoint or converting an audio track) could otherwise cause a spurious
+        // (for example, opening PowerPoint) could otherwise cause a spurious
         // launch failure even when the primary instance successfully handled the request.
         acknowledgementWriter.WriteLine("OK");
         // Null means the client closed the connection without sending a line.
