@@ -844,15 +844,15 @@ public partial class TimerDisplay
         }
 
         // Check break markers in main bar
-        foreach ((Point drawPos, double r, string? label, int segIdx) in _breakMarkerHitRegions)
+        foreach ((Point drawPos, double r, string? label, int breakIndex) in _breakMarkerHitRegions)
         {
             double dx = pos.X - drawPos.X, dy = pos.Y - drawPos.Y;
             // Break markers are circles. Example: a marker at (100, 20) with r = 6 is hit by a
             // click at (104, 23), 5 pixels away, but only if the view model allows a break at that
-            // segment.
-            if (Math.Sqrt(dx * dx + dy * dy) <= r && vm.CanStartBreakAt(segIdx))
+            // index.
+            if (Math.Sqrt(dx * dx + dy * dy) <= r && vm.CanStartBreakAt(breakIndex))
             {
-                vm.StartBreak(segIdx);
+                vm.StartBreak(breakIndex);
                 InvalidateVisual();
                 SetFloatingLabel(null, default);
                 e.Handled = true;

@@ -175,7 +175,7 @@ public partial class TimerDisplay : FrameworkElement
             InvalidateVisual();
         }
 
-        foreach (var (center, hitRadius, tooltip, sectionIndex) in _breakMarkerHitRegions)
+        foreach (var (center, hitRadius, tooltip, breakIndex) in _breakMarkerHitRegions)
         {
             var dx = pt.X - center.X;
             var dy = pt.Y - center.Y;
@@ -184,7 +184,7 @@ public partial class TimerDisplay : FrameworkElement
                 Cursor = Cursors.Hand;
                 // The click hint is added only when the view model says this break can start now,
                 // so the label stays true to what a click would do.
-                SetFloatingLabel(vm.CanStartBreakAt(sectionIndex) ? $"{tooltip}\nClick to start this break." : tooltip, pt);
+                SetFloatingLabel(vm.CanStartBreakAt(breakIndex) ? $"{tooltip}\nClick to start this break." : tooltip, pt);
                 ClearHoveredSection();
                 return;
             }

@@ -214,10 +214,10 @@ public partial class TimerDisplay : FrameworkElement
     private readonly List<string?> _calloutToolTips = [];
 
     // Break markers on the outer gray ring (for tooltip hit-testing).
-    private readonly List<(Point Center, double Radius, string Tip, int PauseIconIndex)> _breakMarkerHitRegions = [];
+    private readonly List<(Point Center, double Radius, string Tip, int BreakIndex)> _breakMarkerHitRegions = [];
 
-    // Outer-ring markers for hit-testing: (Center, ArcAngleDeg, Text)
-    private readonly List<(Point Center, double Angle, string Text)> _overviewMarkerHitRegions = [];
+    // Overview-bar markers for hit-testing: (Center, Radius, Text)
+    private readonly List<(Point Center, double Radius, string Text)> _overviewMarkerHitRegions = [];
     private readonly List<(Rect Rect, string Text)> _innerCircleHitRects = [];
 
     // ── Speaker change animation ──────────────────────────────────────────────
