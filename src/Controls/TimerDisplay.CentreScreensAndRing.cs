@@ -474,15 +474,15 @@ public partial class TimerDisplay : FrameworkElement
         if (slideCount <= 0)
             return;
 
-        // ringOuter is the smaller radius of the band and ringInner the larger. When hovered, the
-        // band widens evenly on both sides to a thickness of ringHoverOuter; e.g. radius 200 gives
+        // ringInner is the smaller radius of the band and ringOuter the larger. When hovered, the
+        // band widens evenly on both sides to a thickness of ringHoverThickness; e.g. radius 200 gives
         // a thickness of 5, a band of 203.25..208.25 and a hovered band of 193.75..217.75.
         var ringThickness = Math.Max(3, radius * 0.025);
-        var ringOuter = radius + ringThickness * 0.65;
-        var ringInner = ringOuter + ringThickness;
-        var ringHoverOuter = Math.Max(24, Math.Max(ringThickness * 2.2, ringThickness + 6));
-        var ringHoverInner = ringOuter - (ringHoverOuter - ringThickness) * 0.5;
-        var ringHoverOuterActual = ringInner + (ringHoverOuter - ringThickness) * 0.5;
+        var ringInner = radius + ringThickness * 0.65;
+        var ringOuter = ringInner + ringThickness;
+        var ringHoverThickness = Math.Max(24, Math.Max(ringThickness * 2.2, ringThickness + 6));
+        var ringHoverInner = ringInner - (ringHoverThickness - ringThickness) * 0.5;
+        var ringHoverOuter = ringOuter + (ringHoverThickness - ringThickness) * 0.5;
 
         // Changes outside the section's 1..slideCount range are dropped and the rest are sorted.
         // Each segment runs from its change up to the next change, and the last one runs to the
@@ -509,16 +509,16 @@ public partial class TimerDisplay : FrameworkElement
             var sweep = (nextSlideIndex - change.SlideIndexInSection) / (double)slideCount * 360d;
             var speakerColor = ParseColor(change.Speaker.ColorHex);
             var isHovered = _hoveredSpeakerRingSegmentIdx == segmentIndex;
-            var segmentInner = isHovered ? ringHoverInner : ringOuter;
-            var segmentOuter = isHovered ? ringHoverOuterActual : ringInner;
+            var segmentInner = isHovered ? ringHoverInner : ringInner;
+            var segmentOuter = isHovered ? ringHoverOuter : ringOuter;
 
             // The cache always stores the full hover extent, so the hit area stays the same
             // whether or not the segment is hovered.
             _speakerRingSegmentCache.Add(new SpeakerRingSegmentInfo(
                 cx,
                 cy,
-                Math.Min(ringHoverInner, ringOuter),
-                Math.Max(ringHoverOuterActual, ringInner),
+                Math.Min(ringHoverInner, ringInner),
+                Math.Max(ringHoverOuter, ringOuter),
                 angleStart,
                 sweep,
                 change.Speaker));

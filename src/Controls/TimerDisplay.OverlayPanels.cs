@@ -170,7 +170,7 @@ public partial class TimerDisplay : FrameworkElement
         // Once over the maximum, the colour is red only on blinkOn frames and the primary text
         // colour on the others. The fill width is zero by then, so the blinking shows in the label
         // panel.
-        var barText = overMaximum && blinkOn ? Colors.Red : preOvertimeWarning ? PreOvertimeWarningColor : primaryTextColor;
+        var barColor = overMaximum && blinkOn ? Colors.Red : preOvertimeWarning ? PreOvertimeWarningColor : primaryTextColor;
         var outline = preOvertimeWarning ? PreOvertimeWarningColor : primaryTextColor;
 
         // The track border takes the outline's RGB at alpha 150, so it also turns to the warning
@@ -184,21 +184,21 @@ public partial class TimerDisplay : FrameworkElement
         // When nothing remains, the fill rectangle has zero width and is skipped.
         if (innerRect.Width > 0)
         {
-            var barFill = SolidBrush(Color.FromArgb(180, barText.R, barText.G, barText.B));
+            var barFill = SolidBrush(Color.FromArgb(180, barColor.R, barColor.G, barColor.B));
             dc.DrawRoundedRectangle(barFill, null, innerRect, 3, 3);
         }
 
         // The label panel uses the same red, warning or near-black choice as the bar. ContrastText
         // derives the text brush from that panel colour.
-        var labelTextColor = overMaximum && blinkOn
+        var labelPanelColor = overMaximum && blinkOn
             ? Colors.Red
             : preOvertimeWarning
                 ? PreOvertimeWarningColor
                 : Color.FromArgb(230, 20, 20, 24);
-        var labelTextBrush = ContrastText(labelTextColor);
+        var labelTextColor = ContrastText(labelPanelColor);
         // The label font is 48% of the bar height with a minimum of 10, and its padding scales the
         // same way with its own minimums.
-        var labelFont = MakeFormattedText(labelText, Math.Max(10, rect.Height * 0.48), labelTextBrush, true);
+        var labelFont = MakeFormattedText(labelText, Math.Max(10, rect.Height * 0.48), labelTextColor, true);
         var labelPadX = Math.Max(6, rect.Height * 0.22);
         var labelPadY = Math.Max(2, rect.Height * 0.08);
         // The label panel is centred in the bar. A label wider than the bar overflows equally on
@@ -208,7 +208,7 @@ public partial class TimerDisplay : FrameworkElement
             rect.Y + (rect.Height - labelFont.Height - labelPadY * 2) / 2,
             labelFont.Width + labelPadX * 2,
             labelFont.Height + labelPadY * 2);
-        dc.DrawRoundedRectangle(SolidBrush(labelTextColor), null, labelPanel, 3, 3);
+        dc.DrawRoundedRectangle(SolidBrush(labelPanelColor), null, labelPanel, 3, 3);
         dc.DrawText(labelFont, new Point(labelPanel.X + labelPadX, labelPanel.Y + labelPadY));
     }
 
@@ -470,7 +470,7 @@ public partial class TimerDisplay : FrameworkElement
 
         for (var i = 0; i < entries.Count; i++)
         {
-            var (angle, ax, ay, text, globalSlide, slideInSec, isNext) = entries[i];
+            var (angle, ax, ay, text, globalSlide, slideInSec, isCurrentSection) = entries[i];
             var dx = ax - cx;
             var dy = ay - cy;
             var dist = Math.Sqrt(dx * dx + dy * dy);
@@ -498,14 +498,14 @@ public partial class TimerDisplay : FrameworkElement
             var by = Math.Clamp(ay + uy * margin, lineMargin + h / 2, Math.Max(lineMargin + h / 2, canvasH - lineMargin - h / 2));
 
             // Labels sit outside the ring: to the right on the right half, to the left on the left half.
-            var reading = ux >= 0
+            var labelLeft = ux >= 0
                 ? Math.Clamp(bx + bendGap, lineMargin, Math.Max(lineMargin, canvasW - w - lineMargin))
                 : Math.Clamp(bx - bendGap - w, lineMargin, Math.Max(lineMargin, canvasW - w - lineMargin));
 
             // Converts the clamped vertical centre into the label's top edge.
-            var cy2 = by - h / 2;
+            var labelTop = by - h / 2;
 
-            _calloutRects.Add(new Rect(reading, cy2, w, h));
+            _calloutRects.Add(new Rect(labelLeft, labelTop, w, h));
             _calloutToolTips.Add($"Callout\nSlide {globalSlide} ({slideInSec} in section)\n{text}");
             rects[i] = _calloutRects[i];
         }
@@ -552,18 +552,17 @@ public partial class TimerDisplay : FrameworkElement
 
                 // Re-derive label position at hover scale, clamped in-canvas, reading outside the ring.
                 var baseX = ax + rawUx * margin;
-                var rawReading = rawUx >= 0
+                var labelLeft = rawUx >= 0
                     ? Math.Clamp(baseX + bendGap, lineMargin, Math.Max(lineMargin, canvasW - w - lineMargin))
                     : Math.Clamp(baseX - bendGap - w, lineMargin, Math.Max(lineMargin, canvasW - w - lineMargin));
-                var reading = rawReading;
                 // The hovered label keeps the first pass's vertical centre but uses its enlarged
                 // height. For example, a centre of 100 with a new height of 30 gives a top of 85,
                 // clamped inside the canvas.
-                var cy2 = Math.Clamp(rects[i].Y + rects[i].Height / 2 - h / 2, lineMargin, Math.Max(lineMargin, canvasH - h - lineMargin));
-                var ay1 = cy2 + h / 2;
+                var labelTop = Math.Clamp(rects[i].Y + rects[i].Height / 2 - h / 2, lineMargin, Math.Max(lineMargin, canvasH - h - lineMargin));
+                var ay1 = labelTop + h / 2;
                 // The leader ends at the label's near edge: the left edge for labels on the right
                 // half and the right edge for those on the left.
-                var bx2 = rawUx >= 0 ? reading : reading + w;
+                var bx2 = rawUx >= 0 ? labelLeft : labelLeft + w;
 
                 var dashPen = new Pen(SolidBrush(Color.FromArgb(lineAlpha, 255, 255, 255)), lineThickness);
                 dashPen.DashStyle = new DashStyle(new double[] { 4, 3 }, 0);
@@ -577,10 +576,10 @@ public partial class TimerDisplay : FrameworkElement
                 var bg = SolidBrush(Color.FromArgb(alpha, 28, 28, 36));
                 var border = new Pen(SolidBrush(Color.FromArgb(borderAlpha, 255, 255, 255)), 1);
                 border.Freeze();
-                var rg = new RectangleGeometry(new Rect(reading, cy2, w, h), corner, corner);
+                var rg = new RectangleGeometry(new Rect(labelLeft, labelTop, w, h), corner, corner);
                 rg.Freeze();
                 dc.DrawGeometry(bg, border, rg);
-                dc.DrawText(ft, new Point(reading + padX, cy2 + padY));
+                dc.DrawText(ft, new Point(labelLeft + padX, labelTop + padY));
             }
         }
     }

@@ -368,16 +368,16 @@ public partial class TimerDisplay : System.Windows.FrameworkElement
             double totalHeight = nameText.Height + gap + durationText.Height;
             // The name and duration are stacked, each centred horizontally, with the pair centred
             // vertically in the block.
-            var textRect = new Point(
+            var textOrigin = new Point(
                 sectionBlock.Block.X + (sectionBlock.Block.Width - nameText.Width) / 2,
                 sectionBlock.Block.Y + (sectionBlock.Block.Height - totalHeight) / 2);
             // The clip keeps text inside its block even if a line is a little wider than the
             // block.
             dc.PushClip(new RectangleGeometry(sectionBlock.Block));
-            dc.DrawText(nameText, textRect);
+            dc.DrawText(nameText, textOrigin);
             dc.DrawText(
                 durationText,
-                new Point(sectionBlock.Block.X + (sectionBlock.Block.Width - durationText.Width) / 2, textRect.Y + nameText.Height + gap));
+                new Point(sectionBlock.Block.X + (sectionBlock.Block.Width - durationText.Width) / 2, textOrigin.Y + nameText.Height + gap));
             dc.Pop();
         }
     }
@@ -806,12 +806,12 @@ public partial class TimerDisplay : System.Windows.FrameworkElement
             // For a shifted marker the elbow sits 16 px below its lower edge, but no lower than 4
             // px above the bar. For an unshifted one it equals the lower edge, matching the
             // single-line connector.
-            double defaultCenterY = Math.Abs(centerX - timelineX) > 0.5
+            double stemElbowY = Math.Abs(centerX - timelineX) > 0.5
                 ? Math.Min(currentCenterY + radius + indicatorTiltHeight, barRect.Top - clearanceBelowBar)
                 : currentCenterY + radius;
             result[id] = new OverviewIndicatorPlacement(
                 new Point(centerX, currentCenterY),
-                defaultCenterY);
+                stemElbowY);
         }
 
         return result;
