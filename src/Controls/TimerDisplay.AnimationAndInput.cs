@@ -305,7 +305,7 @@ public partial class TimerDisplay
         }
 
         // 350 ms at 16 ms per tick.
-        const double step = 16.0 / 350.0;
+        const double step = 16.0 / SpeakerPanelAnimDurationMs;
         _speakerPanelT = _speakerPanelExpanded
             ? Math.Min(1.0, _speakerPanelT + step)
             : Math.Max(0.0, _speakerPanelT - step);

@@ -750,7 +750,7 @@ public partial class TimerDisplay : FrameworkElement
             // positions match markerIndex, which _hoveredSpeakerMarkerIdx is compared against.
             _speakerMarkerCache.Add(new SpeakerMarkerInfo(
                 center,
-                Math.Max(24, currentMarkerSize * GAP_DEG),
+                Math.Max(24, currentMarkerSize * 1.5),
                 markerAngle,
                 change.Speaker));
             // Drawing receives the base size, pop scale and hover flag rather than

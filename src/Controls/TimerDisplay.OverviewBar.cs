@@ -252,7 +252,7 @@ public partial class TimerDisplay : System.Windows.FrameworkElement
     {
         Brush brush = SolidBrush(color);
         // The arrow's width and height scale with the bar height within fixed limits.
-        double indicatorWidth = Math.Clamp(barRect.Height * 0.22, OverviewBarSidePadding, 18);
+        double indicatorWidth = Math.Clamp(barRect.Height * 0.22, 10, 18);
         double indicatorHeight = Math.Clamp(barRect.Height * 0.18, 8, 14);
         double indicatorTop = barRect.Top - indicatorHeight - 4;
 
@@ -457,7 +457,7 @@ public partial class TimerDisplay : System.Windows.FrameworkElement
         if (vm.SlideCallouts.Count == 0 || vm.Sections.Count == 0)
             return;
 
-        var connector = new Pen(SolidBrush(Color.FromArgb(230, 255, 255, 255)), HoverOverlayTextWidthFactor)
+        var connector = new Pen(SolidBrush(Color.FromArgb(230, 255, 255, 255)), 1.4)
         {
             DashStyle = new DashStyle([3, 3], 0),
             StartLineCap = PenLineCap.Round,
@@ -536,7 +536,7 @@ public partial class TimerDisplay : System.Windows.FrameworkElement
             // colour.
             var connector = new Pen(
                 SolidBrush(Color.FromArgb(230, speakerColor.R, speakerColor.G, speakerColor.B)),
-                HoverOverlayTextWidthFactor)
+                1.4)
             {
                 DashStyle = new DashStyle([3, 3], 0),
                 StartLineCap = PenLineCap.Round,
@@ -568,7 +568,7 @@ public partial class TimerDisplay : System.Windows.FrameworkElement
 
         // The break diameter uses the same formula as the layout pass, so spacing and drawing
         // agree on the size.
-        double diameter = Math.Max(24, barRect.Height * MinimumSpeakerPanelScale);
+        double diameter = Math.Max(24, barRect.Height * 0.72);
         var pen = new Pen(SolidBrush(Color.FromArgb(220, 20, 20, 20)), 1);
         pen.Freeze();
 
@@ -590,7 +590,7 @@ public partial class TimerDisplay : System.Windows.FrameworkElement
                     ? Color.FromArgb(210, 96, 96, 96)
                     : Color.FromArgb(245, 255, 193, 7);
             Brush fill = SolidBrush(color);
-            var connector = new Pen(SolidBrush(color), HoverOverlayTextWidthFactor)
+            var connector = new Pen(SolidBrush(color), 1.4)
             {
                 DashStyle = new DashStyle([3, 3], 0),
                 StartLineCap = PenLineCap.Round,
@@ -735,7 +735,7 @@ public partial class TimerDisplay : System.Windows.FrameworkElement
 
         if (includeBreaks && vm.BreakCallouts.Count > 0)
         {
-            double diameter = Math.Max(24, barRect.Height * MinimumSpeakerPanelScale);
+            double diameter = Math.Max(24, barRect.Height * 0.72);
             double radius = diameter / 2;
             foreach (BreakCalloutInfo breakItem in vm.BreakCallouts)
             {

@@ -663,9 +663,9 @@ public partial class TimerDisplay : FrameworkElement
             return false;
         }
 
-        // The window is 10% of the limit, at least OverviewBarSidePadding seconds and at most 30.
+        // The window is 10% of the limit, at least 10 seconds and at most 30.
         // A 600 s section gives 60, capped to 30, so the warning starts when 30 s or less remain.
-        var warningSeconds = Math.Min(30, Math.Max(OverviewBarSidePadding, limit.TotalSeconds * 0.10));
+        var warningSeconds = Math.Min(30, Math.Max(10, limit.TotalSeconds * 0.10));
         return remaining.TotalSeconds <= warningSeconds;
     }
 
@@ -677,7 +677,7 @@ public partial class TimerDisplay : FrameworkElement
     }
 
     internal static bool GetSafeBlinkOn(DateTimeOffset now) =>
-        (now.ToUnixTimeMilliseconds() / 500) % 2 == 0;
+        (now.ToUnixTimeMilliseconds() / SafeBlinkIntervalMs) % 2 == 0;
 
     internal static Color GetReadableCentreForegroundColor(Color sectionColor)
     {

@@ -202,7 +202,7 @@ public partial class TimerDisplay : FrameworkElement
         pen.Freeze();
         var left = bounds.X + bounds.Width * 0.22;
         var right = bounds.X + bounds.Width * 0.78;
-        var top = bounds.Y + bounds.Height * OverviewBarHeightFactor;
+        var top = bounds.Y + bounds.Height * 0.12;
         var bottom = bounds.Y + bounds.Height * 0.88;
         var middle = bounds.Y + bounds.Height * 0.50;
         var center = bounds.X + bounds.Width * 0.50;
@@ -314,8 +314,8 @@ public partial class TimerDisplay : FrameworkElement
         var minWidth = Math.Min(150 * scale, maxWidth);
         var panelWidth = Math.Clamp(availableWidth * 0.28, minWidth, maxWidth);
         var panelLeft = Math.Max(outer, right - panelWidth);
-        // The top sits at 14% of the height, but not above OverviewBarMinHeight times the scale.
-        var panelTop = Math.Max(OverviewBarMinHeight * scale, height * 0.14);
+        // The top sits at 14% of the height, but not above 52 times the scale.
+        var panelTop = Math.Max(52 * scale, height * 0.14);
         // Unknown signal types produce an empty label.
         var signalLabel = signal.SignalType switch
         {
@@ -345,14 +345,14 @@ public partial class TimerDisplay : FrameworkElement
         var avatarSize = speaker == null ? 0 : Math.Max(12, circleSize * 0.18);
         // Height adds the title, its gap, the circle, a 9-unit gap, the label, the optional
         // speaker line with its 4-unit gap, and 20 units of bottom padding, all scaled.
-        var panelHeight = titleText.Height + OverviewBarSidePadding * scale + circleSize + 9 * scale +
+        var panelHeight = titleText.Height + 10 * scale + circleSize + 9 * scale +
             signalText.Height + (speakerText == null ? 0 : 4 * scale + speakerText.Height) + 20 * scale;
         var rect = new Rect(panelLeft, panelTop, panelWidth, panelHeight);
         _signalOverlayRect = rect;
 
-        var textY = panelTop + OverviewBarSidePadding * scale;
+        var textY = panelTop + 10 * scale;
         dc.DrawText(titleText, new Point(panelLeft + (panelWidth - titleText.Width) / 2, textY));
-        textY += titleText.Height + OverviewBarSidePadding * scale;
+        textY += titleText.Height + 10 * scale;
         var circleCenter = new Point(panelLeft + panelWidth / 2, textY + circleSize / 2);
         dc.DrawEllipse(SolidBrush(GetClientSignalBadgeColor(signal.SignalType)),
             new Pen(SolidBrush(Color.FromArgb(220, 235, 223, 255)), Math.Max(1.2, 1.5 * scale)), circleCenter,
@@ -573,7 +573,7 @@ public partial class TimerDisplay : FrameworkElement
     {
         var ft = MakeFormattedText(text, 12, Colors.White, false);
         var w = ft.Width + 20;
-        var h = ft.Height + OverviewBarSidePadding;
+        var h = ft.Height + 10;
         // The label sits 14 right of and 20 below the origin, pulled back so it stays 4 inside the
         // right and bottom edges.
         var x = Math.Min(origin.X + 14, controlW - w - 4);
@@ -586,8 +586,8 @@ public partial class TimerDisplay : FrameworkElement
         var rect = new Rect(x, y, w, h);
         var bg = SolidBrush(Color.FromArgb(210, 30, 30, 30));
         dc.DrawRoundedRectangle(bg, null, rect, 5, 5);
-        // Text is inset by OverviewBarSidePadding horizontally and 5 from the top of the
+        // Text is inset by 10 horizontally and 5 from the top of the
         // background.
-        dc.DrawText(ft, new Point(x + OverviewBarSidePadding, y + 5));
+        dc.DrawText(ft, new Point(x + 10, y + 5));
     }
 }

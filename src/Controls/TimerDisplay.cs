@@ -222,7 +222,7 @@ public partial class TimerDisplay : FrameworkElement
 
     // ── Speaker change animation ──────────────────────────────────────────────
     // elapsedMs counts from 0 (just started) to SpeakerPopDurationMs (done).
-    private double _speakerPopElapsedMs = 450; // SpeakerPopDurationMs -- start idle
+    private double _speakerPopElapsedMs = SpeakerPopDurationMs; // start idle
     private const double SpeakerPopDurationMs = 450;
     /// <summary>
     /// Created once in the constructor and only started or stopped afterwards, so its Tick handler
@@ -248,7 +248,7 @@ public partial class TimerDisplay : FrameworkElement
     private bool _speakerPanelExpanded;
     private readonly DispatcherTimer _speakerPanelTimer;
     private const double SpeakerPanelAnimDurationMs = 350;
-    private double _speakerPanelSwitchElapsedMs = 350; // idle (complete) at start
+    private double _speakerPanelSwitchElapsedMs = SpeakerPanelAnimDurationMs; // idle (complete) at start
     private string _lastSpeakerPanelDiagnosticsSignature = "";
 
     // ── Section entrance animation ────────────────────────────────────────────
