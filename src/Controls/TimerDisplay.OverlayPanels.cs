@@ -87,14 +87,14 @@ public partial class TimerDisplay : FrameworkElement
         // bottom pad. For example, three non-sharing rows at scale 1 add 90 for rows and 16 for
         // gaps; with a single speaker Math.Max keeps the gap count at zero.
         var panelH = pad + header.Height + 7 * scale + speakers.Count * rowHeight + Math.Max(0, speakers.Count - 1) * rowGap + pad;
-        var advBg = SolidBrush(Color.FromArgb(210, 28, 28, 32));
-        var advBorderPen = new Pen(SolidBrush(Color.FromArgb(70, 255, 255, 255)), 1);
+        var panelBackground = SolidBrush(Color.FromArgb(210, 28, 28, 32));
+        var panelBorderPen = new Pen(SolidBrush(Color.FromArgb(70, 255, 255, 255)), 1);
         // Pens and geometries are frozen before drawing, which makes them immutable and lets WPF
         // render them without change tracking.
-        advBorderPen.Freeze();
-        var advPanel = new RectangleGeometry(new Rect(panelX, panelY, panelW, panelH), cornerR, cornerR);
-        advPanel.Freeze();
-        dc.DrawGeometry(advBg, advBorderPen, advPanel);
+        panelBorderPen.Freeze();
+        var panelGeometry = new RectangleGeometry(new Rect(panelX, panelY, panelW, panelH), cornerR, cornerR);
+        panelGeometry.Freeze();
+        dc.DrawGeometry(panelBackground, panelBorderPen, panelGeometry);
         var panelTop = panelY + pad;
         var rowY = panelTop;
 
