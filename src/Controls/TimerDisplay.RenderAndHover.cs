@@ -56,7 +56,7 @@ public partial class TimerDisplay : FrameworkElement
         // the hand cursor again.
         Cursor = null;
 
-        // Check centre action buttons first (lock / pin / settings)
+        // Check centre action buttons first (slide steps, timer commands, empty-screen buttons)
         foreach (var btn in _centerActionButtons)
         {
             // The order of checks sets priority: centre buttons, inner circle areas, ring speaker

@@ -26,7 +26,7 @@ public partial class TimerDisplay : FrameworkElement
     /// <summary>
     /// True when the mouse is over any of the timer windows (the hovered
     /// one plus every visible clone). Drives the speaker overlay dot color.
-    /// Bound from BlackoutWindow.
+    /// Set by MainWindow.
     /// </summary>
     public bool IsWindowMouseOver
     {
@@ -39,8 +39,7 @@ public partial class TimerDisplay : FrameworkElement
     /// <summary>
     /// Horizontal padding (in DIP) applied above the donut's inner diameter
     /// while pace analysis is in Detailed mode, so the analysis labels don't
-    /// overlap the timer. 0 when analysis is hidden or basic. Bound from
-    /// BlackoutWindow.
+    /// overlap the timer. 0 when analysis is hidden or basic.
     /// </summary>
     public double PaceAnalysisInset
     {
@@ -60,7 +59,7 @@ public partial class TimerDisplay : FrameworkElement
     }
 
     /// <summary>
-    /// When false, the blackout window is showing the no-timer placeholder and
+    /// When false, the display is showing the no-timer placeholder and
     /// per-frame donut math is skipped entirely.
     /// </summary>
     public bool HasLoadedTimer
