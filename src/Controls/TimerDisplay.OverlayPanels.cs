@@ -143,7 +143,7 @@ public partial class TimerDisplay : FrameworkElement
     }
 
     /// <summary>
-    /// Draws a NASA-style timer-limit bar in the designated bottom-right area.
+    /// Draws a NASA-style timer-limit bar below the centre of the dial.
     /// The bar shows the remaining time for the current slide at a proportional
     /// length, transitions to solid red and blinks when the current slide has
     /// used more time than its allowed maximum.

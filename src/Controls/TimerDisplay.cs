@@ -108,9 +108,9 @@ public partial class TimerDisplay : FrameworkElement
     }
 
     /// <summary>
-    /// Selects the geometry used for the phase's section timeline. Radial keeps
-    /// the classic clockwise donut. Linear uses a horizontal, fixed-duration
-    /// bar behind the inner timer circle.
+    /// Selects how the overview bar divides its width. EqualSections gives every
+    /// section the same block; RelativeSectionSizes sizes each block by the
+    /// section's share of the time.
     /// </summary>
     public SessionTimelineLayoutMode SessionTimelineLayout
     {
