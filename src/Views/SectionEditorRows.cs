@@ -170,7 +170,7 @@ public class SectionRow : INotifyPropertyChanged
     /// CallerMemberName fills in the calling property's name, so setters that pass no argument
     /// announce themselves.
     /// </summary>
-    protected void OnPropertyChanged([CallerMemberName] string? n = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     /// <summary>
     /// New rows start as "Section", "00:05", green, one slide, and free to grow and shrink.
     /// </summary>
@@ -308,7 +308,7 @@ public class SpeakerRow : INotifyPropertyChanged
     };
 
     public event PropertyChangedEventHandler? PropertyChanged;
-    protected void OnPropertyChanged([CallerMemberName] string? n = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     private string _name = "";
     private string _initials = "";
     private string _colorHex = "#1E88E5";
@@ -395,7 +395,7 @@ public class BreakRow : INotifyPropertyChanged
     /// Same notification helper as the other rows: the caller's member name is used when none is
     /// given.
     /// </summary>
-    protected void OnPropertyChanged([CallerMemberName] string? n = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     /// <summary>
     /// New breaks start as "Break", fifteen minutes long, with no fixed clock time.
     /// </summary>
