@@ -67,7 +67,7 @@ public partial class SectionEditorWindow : Window, INotifyPropertyChanged
         public string DetailText { get; }
     }
 
-    private sealed class SectionDropHintAdorner : Adorner
+    private sealed class RowDropHintAdorner : Adorner
     {
         /// <summary>
         /// Height in the adorned element's coordinates where the bar is drawn; OnRender clamps it
@@ -75,7 +75,7 @@ public partial class SectionEditorWindow : Window, INotifyPropertyChanged
         /// </summary>
         private double _insertionY;
 
-        public SectionDropHintAdorner(UIElement adornedElement)
+        public RowDropHintAdorner(UIElement adornedElement)
             : base(adornedElement)
         {
             // Without this, the adorner layer would take the mouse and drag-over events meant for

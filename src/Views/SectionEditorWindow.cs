@@ -53,13 +53,13 @@ public partial class SectionEditorWindow : Window, INotifyPropertyChanged
     private SectionRow _sectionDragSourceRow;
     private DataGridRow _sectionDragSourceContainer;
     private SectionDragPreviewAdorner _sectionDragPreviewAdorner;
-    private SectionDropHintAdorner _sectionDropHintAdorner;
+    private RowDropHintAdorner _sectionDropHintAdorner;
     private bool _isSectionDragActive;
     private Point? _breakDragStartPoint;
     private BreakRow _breakDragSourceRow;
     private DataGridRow _breakDragSourceContainer;
     private BreakDragPreviewAdorner _breakDragPreviewAdorner;
-    private SectionDropHintAdorner _breakDropHintAdorner;
+    private RowDropHintAdorner _breakDropHintAdorner;
     private bool _isBreakDragActive;
     /// <summary>
     /// Both of these are non-null only between a pivot click and its ContextIdle checkpoint; a null

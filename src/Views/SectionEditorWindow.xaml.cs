@@ -174,7 +174,7 @@ public partial class SectionEditorWindow : Window, INotifyPropertyChanged
                 // Clamp very short or very long samples.
                 double sample = Math.Clamp(slide.DurationSeconds, 2.0, 600.0);
                 var current = totals.TryGetValue(slide.SlideIndex, out var value) ? value : (0, 0);
-                totals[slide.SlideIndex] = (current.Item1 + sample * weight, current.Item2 + weight);
+                totals[slide.SlideIndex] = (current.Seconds + sample * weight, current.Weight + weight);
             }
         }
 
@@ -574,7 +574,7 @@ public partial class SectionEditorWindow : Window, INotifyPropertyChanged
             return;
 
         _sectionDragPreviewAdorner = new SectionDragPreviewAdorner(SectionGrid, row);
-        _sectionDropHintAdorner = new SectionDropHintAdorner(SectionGrid);
+        _sectionDropHintAdorner = new RowDropHintAdorner(SectionGrid);
         layer.Add(_sectionDropHintAdorner);
         layer.Add(_sectionDragPreviewAdorner);
 
@@ -692,7 +692,7 @@ public partial class SectionEditorWindow : Window, INotifyPropertyChanged
             return;
 
         _breakDragPreviewAdorner = new BreakDragPreviewAdorner(BreakGrid, row);
-        _breakDropHintAdorner = new SectionDropHintAdorner(BreakGrid);
+        _breakDropHintAdorner = new RowDropHintAdorner(BreakGrid);
         layer.Add(_breakDropHintAdorner);
         layer.Add(_breakDragPreviewAdorner);
 
