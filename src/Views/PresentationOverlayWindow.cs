@@ -237,13 +237,12 @@ internal sealed class PresentationOverlayCanvas : FrameworkElement
         var border = new Pen(new SolidColorBrush(Color.FromArgb(175, 255, 255, 255)), Math.Max(1, scale));
         track.Freeze(); solidFill.Freeze(); border.Freeze();
 
-        var outer = new Rect(rect.Left, rect.Top, rect.Width, rect.Height);
-        dc.DrawRoundedRectangle(track, border, outer, 3 * scale, 3 * scale);
+        dc.DrawRoundedRectangle(track, border, rect, 3 * scale, 3 * scale);
         // The fill is anchored to the bottom, so the bar drains downward as time runs out.
-        var fillHeight = Math.Max(0, outer.Height * progress);
+        var fillHeight = Math.Max(0, rect.Height * progress);
         if (fillHeight > 0)
         {
-            dc.DrawRoundedRectangle(solidFill, null, new Rect(outer.Left, outer.Bottom - fillHeight, outer.Width, fillHeight), 3 * scale, 3 * scale);
+            dc.DrawRoundedRectangle(solidFill, null, new Rect(rect.Left, rect.Bottom - fillHeight, rect.Width, fillHeight), 3 * scale, 3 * scale);
         }
     }
 
