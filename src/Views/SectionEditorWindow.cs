@@ -189,8 +189,7 @@ public partial class SectionEditorWindow : Window, INotifyPropertyChanged
         int breakIndex = 1;
         foreach (PresentationBreak presentationBreak in _vm.Breaks)
         {
-            BreakRow breakRow = BreakRow.FromBreak(presentationBreak, breakIndex++);
-            _breakRows.Add(breakRow);
+            _breakRows.Add(BreakRow.FromBreak(presentationBreak, breakIndex++));
         }
         BreakGrid.ItemsSource = _breakRows;
         LogPerformance($"SectionEditor ctor rows loaded. ElapsedMs={stopwatch.ElapsedMilliseconds}; SectionRows={_rows.Count}; BreakRows={_breakRows.Count}; SpeakerRows={_speakerRows.Count}; CachedSpeakers={_speakerCacheRows.Count}");
