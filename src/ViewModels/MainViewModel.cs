@@ -283,7 +283,7 @@ namespace Timerinator.ViewModels
             // only sets how often the display refreshes and the checks in OnTimerTick run.
             _timer = new DispatcherTimer
             {
-                Interval = TimeSpan.FromMilliseconds(100),
+                Interval = TimeSpan.FromMilliseconds(TickMs),
             };
             _timer.Tick += OnTimerTick;
 
@@ -1651,8 +1651,7 @@ namespace Timerinator.ViewModels
         {
             // Drops the sub-second part and keeps Kind: 10:00:05.730 becomes 10:00:05.000. An
             // anchor set this way counts the passed part of the current second at once.
-            const long secondTicks = TimeSpan.TicksPerSecond;
-            return new DateTime(value.Ticks - value.Ticks % secondTicks, value.Kind);
+            return new DateTime(value.Ticks - value.Ticks % TimeSpan.TicksPerSecond, value.Kind);
         }
 
         private void SynchronizeWallClockElapsed(DateTime now)
@@ -1729,7 +1728,7 @@ namespace Timerinator.ViewModels
             var sectionMinimum = section.SectionType == PresentationSectionType.QA && section.MinimumDurationSeconds is null
                 ? DefaultQaMinimumSeconds
                 : Math.Max(0, section.MinimumDurationSeconds ?? 0);
-            return Math.Ceiling(Math.Max(slideMinimum, (double)sectionMinimum) / 60.0) * 60.0;
+            return Math.Ceiling(Math.Max(slideMinimum, sectionMinimum) / 60.0) * 60.0;
         }
 
         /// <summary>
