@@ -903,18 +903,18 @@ namespace Timerinator.ViewModels
             int linkedByName = FindSectionIndexByName(status.SectionName);
             if (linkedByName >= 0) return linkedByName;
 
-            int slideIndex = status.SectionIndex;
-            if (slideIndex < 0) return slideIndex;
+            int pptSectionIndex = status.SectionIndex;
+            if (pptSectionIndex < 0) return pptSectionIndex;
 
             int positionalIndex = 0;
             for (int i = 0; i < Sections.Count; i++)
             {
                 if (Sections[i].Slides <= 0) continue;
-                if (positionalIndex == slideIndex) return i;
+                if (positionalIndex == pptSectionIndex) return i;
                 positionalIndex++;
             }
 
-            return slideIndex;
+            return pptSectionIndex;
         }
 
         private int FindSectionIndexByPowerPointFirstSlideId(int sectionFirstSlideId)
@@ -1611,7 +1611,7 @@ namespace Timerinator.ViewModels
 
                 while (absRemainder > 0)
                 {
-                    var attempted = false;
+                    var adjusted = false;
                     foreach (var section in ordered)
                     {
                         var minSeconds = MinimumRedistributionSeconds(section);
@@ -1630,12 +1630,12 @@ namespace Timerinator.ViewModels
 
                         section.AllocatedDuration = TimeSpan.FromSeconds(newSeconds);
                         absRemainder--;
-                        attempted = true;
+                        adjusted = true;
                         if (absRemainder == 0) break;
                     }
                     // A full pass in which no section could change ends the loop, leaving any
                     // leftover minutes unplaced.
-                    if (!attempted) break;
+                    if (!adjusted) break;
                 }
             }
         }
@@ -2118,19 +2118,19 @@ namespace Timerinator.ViewModels
             return foundIndex >= 0 ? foundIndex : ~foundIndex - 1;
         }
 
-        private Speaker? FindSpeaker(string? nameOrInitials)
+        private Speaker? FindSpeaker(string? speakerRef)
         {
             // Fast path through the lookup; on a miss a linear scan compares current id, name and
             // initials, which also catches speakers whose fields changed in place after the lookup
             // was built.
-            if (string.IsNullOrWhiteSpace(nameOrInitials)) return null;
+            if (string.IsNullOrWhiteSpace(speakerRef)) return null;
 
-            return _speakerLookup.TryGetValue(nameOrInitials, out var speaker)
+            return _speakerLookup.TryGetValue(speakerRef, out var speaker)
                 ? speaker
                 : Speakers.FirstOrDefault(sp =>
-                    string.Equals(sp.Id, nameOrInitials, StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(sp.Name, nameOrInitials, StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(sp.Initials, nameOrInitials, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(sp.Id, speakerRef, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(sp.Name, speakerRef, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(sp.Initials, speakerRef, StringComparison.OrdinalIgnoreCase));
         }
 
         private bool EnsureSpeakersForSpeakerRefs(IEnumerable<string> speakerRefs)
@@ -4350,7 +4350,7 @@ namespace Timerinator.ViewModels
 
                 while (absRemainder > 0)
                 {
-                    var attempted = false;
+                    var adjusted = false;
                     foreach (var section in ordered)
                     {
                         var minSeconds = MinimumRedistributionSeconds(section);
@@ -4369,10 +4369,10 @@ namespace Timerinator.ViewModels
 
                         section.AllocatedDuration = TimeSpan.FromSeconds(newSeconds);
                         absRemainder--;
-                        attempted = true;
+                        adjusted = true;
                         if (absRemainder == 0) break;
                     }
-                    if (!attempted) break;
+                    if (!adjusted) break;
                 }
             }
         }
