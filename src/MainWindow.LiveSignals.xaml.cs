@@ -545,9 +545,9 @@ public partial class MainWindow : Window
         var name = _currentDocumentSource != null
             ? Path.GetFileNameWithoutExtension(_currentDocumentSource.Path)
             : "Timerinator";
-        var dirty = _vm.IsDirty ? name + " *" : name;
-        TitleText.Text = dirty;
-        Title = dirty;
+        var title = _vm.IsDirty ? name + " *" : name;
+        TitleText.Text = title;
+        Title = title;
     }
 
     public Task BeginStartupTimerLoadAsync()

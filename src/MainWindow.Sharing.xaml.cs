@@ -375,10 +375,10 @@ public partial class MainWindow
     {
         if (_vm.ShouldPlayCurrentSpeakerSlideTimeAlert)
         {
-            var slideIndex = _vm.CurrentSlideId > 0
+            var slideKey = _vm.CurrentSlideId > 0
                 ? _vm.CurrentSlideId
                 : Math.Max(0, _vm.CurrentSlideIndexInPresentation);
-            yield return $"slide:{slideIndex}";
+            yield return $"slide:{slideKey}";
         }
 
         if (_vm.ShouldPlayCurrentSpeakerSectionTimeAlert)
