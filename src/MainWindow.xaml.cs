@@ -743,7 +743,6 @@ public partial class MainWindow : Window
 
     private void EditSections_Click(object sender, RoutedEventArgs e)
     {
-        // false is passed to OpenSectionEditor here.
         OpenSectionEditor(false);
     }
 
