@@ -555,8 +555,8 @@ public partial class MainWindow : Window
     private void Share_Click(object sender, RoutedEventArgs e)
     {
         // With no speakers the dialog gets null, not an empty list.
-        var speakerNames = _vm.Speakers.Count > 0 ? _vm.Speakers : null;
-        var dlg = new ConnectDialog(isHosting: true, presentationSpeakerNames: speakerNames)
+        var speakers = _vm.Speakers.Count > 0 ? _vm.Speakers : null;
+        var dlg = new ConnectDialog(isHosting: true, presentationSpeakers: speakers)
         {
             Owner = this
         };
@@ -640,8 +640,8 @@ public partial class MainWindow : Window
         if (_vm.IsSharing)
             return; // Can't connect as client while sharing
 
-        IReadOnlyList<Speaker>? speakerNames = _vm.Speakers.Count > 0 ? _vm.Speakers : null;
-        var dlg = new ConnectDialog(isHosting: false, presentationSpeakerNames: speakerNames) { Owner = this };
+        IReadOnlyList<Speaker>? speakers = _vm.Speakers.Count > 0 ? _vm.Speakers : null;
+        var dlg = new ConnectDialog(isHosting: false, presentationSpeakers: speakers) { Owner = this };
         if (dlg.ShowDialog() != true)
             return;
 

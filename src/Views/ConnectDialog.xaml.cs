@@ -28,13 +28,13 @@ public partial class ConnectDialog : Window
     public string SpeakerName { get; private set; } = "";
     public string? RemoteAddress { get; private set; }
 
-    public ConnectDialog(bool isHosting, IReadOnlyList<Speaker>? presentationSpeakerNames)
+    public ConnectDialog(bool isHosting, IReadOnlyList<Speaker>? presentationSpeakers)
     {
         InitializeComponent();
         ThemeService.ApplyCurrentTheme();
         ThemeService.ApplyWindowTheme(this);
 
-        var speakers = presentationSpeakerNames ?? [];
+        var speakers = presentationSpeakers ?? [];
         if (isHosting)
         {
             Title = "Share timer";
