@@ -370,8 +370,8 @@ public partial class TimerDisplay : FrameworkElement
 
     /// <summary>
     /// Snaps the speaker panel to the current speaker without running the slide
-    /// transition. Used when this display is opened while a speaker is already
-    /// showing, so it should not animate in behind the blackout fade-in.
+    /// transition. Used after an edit changes the speakers, so the panel shows the
+    /// current speaker at once.
     /// </summary>
     public void ForceSpeakerPanelRefresh()
     {
